@@ -121,12 +121,12 @@ namespace RepoSteamTransport.Transport
             return ack;
         }
 
-        /// <summary>Reliable command carrying `payload` (the Photon event wrapper) on `channel` with ENet sequence `seq`.</summary>
-        public static byte[] BuildReliablePayload(byte channel, int seq, byte[] payload)
+        /// <summary>Reliable command carrying `payload` (the Photon event wrapper) on `channelId` with ENet sequence `seq`.</summary>
+        public static byte[] BuildReliablePayload(byte channelId, int seq, byte[] payload)
         {
             var cmd = new byte[12 + (payload?.Length ?? 0)];
             cmd[0] = CT_SENDRELIABLE;
-            cmd[1] = channel;
+            cmd[1] = channelId;
             cmd[2] = (byte)(1 << 0); // ENetProtocolFlags.CommandFlagAcknowledge (always ack).
             cmd[3] = 4;
             WriteIntBE(cmd, 4, cmd.Length);

@@ -199,7 +199,7 @@ namespace RepoSteamTransport.Transport
 
                 switch (cmd.Type)
                 {
-                    case EnetCodec.CtConnect:
+                    case EnetCodec.CT_CONNECT:
                         if (session.Challenge != 0 && session.Challenge != challenge)
                         {
                             // Neue Verbindungs-Incarnation: Sitzungsstand komplett verwerfen
@@ -220,7 +220,7 @@ namespace RepoSteamTransport.Transport
                         session.Send(res);
                         break;
 
-                    case EnetCodec.CtAck:
+                    case EnetCodec.CT_ACK:
                         // ENet-Transport-Ack fuer eine unserer ausstehenden Sequenzen.
                         if (cmd.Raw.Length >= 16)
                         {
@@ -234,7 +234,7 @@ namespace RepoSteamTransport.Transport
                         }
                         break;
 
-                    case EnetCodec.CtDisconnect:
+                    case EnetCodec.CT_DISCONNECT:
                         if (Plugin.Verbose) Plugin.Log.LogInfo($"[vserver:{sourceKey}] CT_DISCONNECT - closing session");
                         // ausstehende ACKs sofort senden, dann Session entfernen
                         if (acks.Count > 0)
@@ -251,9 +251,9 @@ namespace RepoSteamTransport.Transport
                         }
                         return;
 
-                    case EnetCodec.CtSendReliable:
-                    case EnetCodec.CtSendUnreliable:
-                        if (cmd.Type == EnetCodec.CtSendReliable)
+                    case EnetCodec.CT_SENDRELIABLE:
+                    case EnetCodec.CT_SENDUNRELIABLE:
+                        if (cmd.Type == EnetCodec.CT_SENDRELIABLE)
                         {
                             lock (Lock)
                             {
@@ -272,7 +272,7 @@ namespace RepoSteamTransport.Transport
                         HandlePayload(session, cmd, payloads);
                         break;
 
-                    case EnetCodec.CtPing:
+                    case EnetCodec.CT_PING:
                         // ENet-Ping direkt mit einem Ping beantworten.
                         byte[] pong = EnetCodec.BuildPing();
                         var pgDg = EnetCodec.BuildDatagram(session.PeerId, TimeInt,
@@ -280,7 +280,7 @@ namespace RepoSteamTransport.Transport
                         session.Send(pgDg);
                         break;
 
-                    case EnetCodec.CtFragment:
+                    case EnetCodec.CT_SENDFRAGMENT:
                         // Fragmente werden nur bestaetigt, nicht zusammengesetzt.
                         if (Plugin.Verbose)
                             Plugin.Log.LogWarning($"[vserver:{sourceKey}] fragment received ({cmd.Size}B) - reassembly not implemented yet");

@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using Photon.Realtime;
+using RepoSteamTransport;
+using Steamworks;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RepoSteamTransport.Tests
+{
+    /// <summary>Plays the loader's part once per run, as BepInEx does: Plugin created and Awake called in
+    /// a game folder of its own with the config file; then frames: Update and each client's Service.</summary>
+    public static class Game
+    {
+        public const ulong HostId = 76561198000000001;
+        public static readonly Plugin Plugin;
+
+        static Game()
+        {
+            var dir = Directory.CreateTempSubdirectory("repo-transport-").FullName;
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", Plugin.PluginGuid + ".cfg"),
+                "[General]\n# test settings\nLanDiscoveryAddress = 127.0.0.1\nZeroTierAuto = true\nVirtualPort = 9\n");
+            Directory.SetCurrentDirectory(dir);
+            SteamClient.Init(480);
+            SteamClient.SteamId = HostId;
+            Plugin = new Plugin();
+            Call("Awake");
+        }
+
+        public static void Call(string method) =>
+            typeof(Plugin).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Plugin, null);
+
+        /// <summary>Runs frames until the condition holds; false on timeout.</summary>
+        public static bool Frames(Func<bool> until, int timeoutMs, params LoadBalancingClient[] clients)
+        {
+            var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (DateTime.UtcNow < deadline)
+            {
+                Call("Update");
+                foreach (var c in clients) c.Service();
+                if (until()) return true;
+                Thread.Sleep(15);
+            }
+            return false;
+        }
+
+        /// <summary>Connects a client with the given settings and joins the room; true once joined.</summary>
+        public static bool Join(LoadBalancingClient client, string room, AppSettings settings = null, params LoadBalancingClient[] others)
+        {
+            client.JoinRoom(room);
+            if (!client.ConnectUsingSettings(settings ?? new AppSettings())) return false;
+            var all = new LoadBalancingClient[others.Length + 1];
+            all[0] = client; others.CopyTo(all, 1);
+            return Frames(() => client.State == ClientState.Joined, 8000, all);
+        }
+
+        public static void Leave(params LoadBalancingClient[] clients)
+        {
+            foreach (var c in clients) c.Disconnect();
+            Frames(() => false, 100, clients);
+        }
+    }
+}
