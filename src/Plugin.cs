@@ -30,6 +30,7 @@ namespace RepoSteamTransport
         public static ConfigEntry<bool> PhotonCompat;
         public static ConfigEntry<bool> Verbose;
         public static ConfigEntry<int> VirtualPort;
+        public static ConfigEntry<string> LanDiscoveryAddress;
 
         private static ConfigFile _file;
         private static System.Reflection.FieldInfo _currentLobbyField;
@@ -52,6 +53,7 @@ namespace RepoSteamTransport
                 "Photon compatibility shim (merged from Self_Hosted_Photon): forces GpBinaryV16 serialization our virtual server is tuned for, blanks Photon cloud AppIds, overrides empty lobby Region to 'eu'. Keep enabled.");
             Verbose = file.Bind("General", "Verbose", false, "Detailed transport logging (every datagram, operation and voice event). Only enable for diagnostics — very spammy.");
             VirtualPort = file.Bind("General", "VirtualPort", 0, "SteamNetworkingSockets virtual port for the SDR session.");
+            LanDiscoveryAddress = file.Bind("General", "LanDiscoveryAddress", "255.255.255.255", "The address the LAN discovery probe is sent to.");
 
             _currentLobbyField = typeof(SteamLobbyManager).GetField(
                 "currentLobby",
@@ -263,6 +265,19 @@ namespace RepoSteamTransport
 
             VoiceDiagnosticsTick();
             VoiceInfoResendTick();
+            if (ModConfig.ForceVoiceTransmit?.Value ?? false) ForceVoiceTransmitTick();
+        }
+
+        /// <summary>Open microphone: keeps the primary recorder transmitting (handles resolved by VoiceDiagnosticsTick).</summary>
+        private void ForceVoiceTransmitTick()
+        {
+            try
+            {
+                var pvc = _pvcInstance?.GetValue(null);
+                var recorder = pvc == null ? null : _primaryRecorderGetter?.GetValue(pvc);
+                recorder?.GetType().GetProperty("TransmitEnabled").SetValue(recorder, true);
+            }
+            catch { }
         }
 
         /// <summary>Periodically re-publishes the info of every local voice, throttled to every 10s.</summary>

@@ -222,7 +222,7 @@ namespace RepoSteamTransport.Transport
             if (Plugin.Verbose) Plugin.Log?.LogInfo($"[LanDiscovery] host responder listening on udp/{Port} (steamId {hostSteamId})");
         }
 
-        /// <summary>Probe the LAN from a client: broadcast the host's SteamId and
+        /// <summary>Probe the LAN from a client: send the host's SteamId to LanDiscoveryAddress (broadcast by default) and
         /// return the IP that answered, or null when nobody on this LAN is hosting.</summary>
         public static string FindHost(ulong hostSteamId, int timeoutMs)
         {
@@ -231,7 +231,7 @@ namespace RepoSteamTransport.Transport
                 using (var udp = new System.Net.Sockets.UdpClient())
                 {
                     udp.Client.ReceiveTimeout = 400;
-                    var bcast = new System.Net.IPEndPoint(System.Net.IPAddress.Broadcast, Port);
+                    var bcast = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(ModConfig.LanDiscoveryAddress?.Value ?? "255.255.255.255"), Port);
                     var query = System.Text.Encoding.ASCII.GetBytes(QueryPrefix + hostSteamId.ToString());
                     int deadline = Environment.TickCount + timeoutMs;
                     while (Environment.TickCount < deadline)

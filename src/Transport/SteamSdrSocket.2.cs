@@ -48,12 +48,14 @@ namespace RepoSteamTransport.Transport
         {
             lock (_stateLock)
             {
-                // The lock covers only this check; the rest of Connect runs unlocked.
+                // The lock covers only this check and set; the rest of Connect runs unlocked.
                 if (State != PhotonSocketState.Disconnected)
                 {
                     Listener.DebugReturn(DebugLevel.ERROR, "SteamSdrSocket.Connect(): already in state " + State);
                     return false;
                 }
+                // Connecting from here on, so a receive thread started below runs before OnEstablished.
+                State = PhotonSocketState.Connecting;
             }
 
             // A null address becomes empty and ends at the unsupported-address error.

@@ -437,6 +437,8 @@ namespace RepoSteamTransport.Transport
                 _localV4Cache = list;
                 _localV4CacheTick = now;
             }
+            // A client on this machine (loopback source) is sent back to the loopback address.
+            if (remote != null && System.Net.IPAddress.IsLoopback(remote)) return remote.ToString();
             if (remote != null && remote.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
             {
                 byte[] rb = remote.GetAddressBytes();

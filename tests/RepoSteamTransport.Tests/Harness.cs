@@ -13,6 +13,12 @@ namespace RepoSteamTransport.Tests
 {
     /// <summary>Plays the loader's part once per run, as BepInEx does: Plugin created and Awake called in
     /// a game folder of its own with the config file; then frames: Update and each client's Service.</summary>
+    /// <summary>Each test starts from the config file's settings.</summary>
+    public abstract class TestBase
+    {
+        protected TestBase() => Game.Reset();
+    }
+
     public static class Game
     {
         public const ulong HostId = 76561198000000001;
@@ -29,6 +35,20 @@ namespace RepoSteamTransport.Tests
             SteamClient.SteamId = HostId;
             Plugin = new Plugin();
             Call("Awake");
+        }
+
+        /// <summary>The settings of the config file, signed in as the host, in no lobby.</summary>
+        public static void Reset()
+        {
+            ModConfig.Enabled.Value = true;
+            ModConfig.Role.Value = "Auto";
+            ModConfig.HostSteamId.Value = "";
+            ModConfig.HostAddress.Value = "";
+            ModConfig.PhotonCompat.Value = true;
+            ModConfig.ForceVoiceTransmit.Value = false;
+            ModConfig.Verbose.Value = false;
+            SteamClient.SteamId = HostId;
+            SteamLobbyManager.instance = null;
         }
 
         public static void Call(string method) =>
