@@ -281,10 +281,32 @@ namespace RepoSteamTransport.Transport
                         break;
 
                     case EnetCodec.CT_SENDFRAGMENT:
-                        // Fragmente werden nur bestaetigt, nicht zusammengesetzt.
-                        if (Plugin.Verbose)
-                            Plugin.Log.LogWarning($"[vserver:{sourceKey}] fragment received ({cmd.Size}B) - reassembly not implemented yet");
+                    {
+                        // Fragmente nach Start-Sequenz sammeln; die vollstaendige Nachricht wird wie
+                        // ein CT_SENDRELIABLE mit dieser Sequenz ausgewertet.
+                        // Layout: Start-Seq, Anzahl, Nummer, Gesamtlaenge, Offset (je int BE), Daten.
+                        if (cmd.Payload == null || cmd.Payload.Length < 20) break;
+                        int fragStart = EnetCodec.ReadIntBE(cmd.Payload, 0);
+                        int fragCount = EnetCodec.ReadIntBE(cmd.Payload, 4);
+                        EnetCodec.IncomingCommand whole;
+                        lock (Lock)
+                        {
+                            // Fragment einer schon ausgewerteten Nachricht: nur ACKen
+                            if (fragStart <= session.LastDispatchedSeq) break;
+                            if (!session.Fragments.TryGetValue(fragStart, out var frag))
+                                session.Fragments[fragStart] = frag = (new byte[EnetCodec.ReadIntBE(cmd.Payload, 12)], new HashSet<int>());
+                            Buffer.BlockCopy(cmd.Payload, 20, frag.Data, EnetCodec.ReadIntBE(cmd.Payload, 16), cmd.Payload.Length - 20);
+                            frag.Numbers.Add(EnetCodec.ReadIntBE(cmd.Payload, 8));
+                            if (frag.Numbers.Count < fragCount) break;
+                            session.Fragments.Remove(fragStart);
+                            session.LastDispatchedSeq = fragStart;
+                            whole = new EnetCodec.IncomingCommand { Type = EnetCodec.CT_SENDRELIABLE, Channel = cmd.Channel,
+                                Flags = cmd.Flags, Size = 12 + frag.Data.Length, ReliableSeq = fragStart, Payload = frag.Data };
+                        }
+                        if (Plugin.Verbose) Plugin.Log.LogInfo($"[vserver:{sourceKey}] reassembled {fragCount} fragment(s) of seq={fragStart} ({whole.Payload.Length}B)");
+                        HandlePayload(session, whole, payloads);
                         break;
+                    }
                 }
             }
             }
@@ -1033,7 +1055,7 @@ namespace RepoSteamTransport.Transport
                 var actorProps = new Hashtable();
                 foreach (var a in room.Actors)
                     foreach (System.Collections.DictionaryEntry de in a.Props)
-                        actorProps[(short)de.Key] = de.Value;
+                        actorProps[de.Key] = de.Value;
                 p[PkActorProperties] = actorProps;
             }
             QueueOperationResponse(session, req.OperationCode, p, payloads, encrypted);
@@ -1270,6 +1292,8 @@ namespace RepoSteamTransport.Transport
             public readonly Dictionary<int, byte[]> UnackedCmds = new Dictionary<int, byte[]>();
             public readonly Dictionary<int, int> UnackedFirstTick = new Dictionary<int, int>();
             public readonly Dictionary<int, int> UnackedLastSentTick = new Dictionary<int, int>();
+            // unvollstaendige fragmentierte Nachrichten nach Start-Sequenz
+            public readonly Dictionary<int, (byte[] Data, HashSet<int> Numbers)> Fragments = new Dictionary<int, (byte[] Data, HashSet<int> Numbers)>();
 
             public void TrackUnacked(int seq, byte[] cmd)
             {
@@ -1288,6 +1312,7 @@ namespace RepoSteamTransport.Transport
                 UnackedCmds.Clear();
                 UnackedFirstTick.Clear();
                 UnackedLastSentTick.Clear();
+                Fragments.Clear();
                 VirtualServer.RemoveActorFromRoom(this);
             }
         }

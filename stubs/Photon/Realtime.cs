@@ -37,6 +37,7 @@ namespace Photon.Realtime
         public int LocalActorNumber { get; private set; }
         public int[] Actors { get; private set; } = Array.Empty<int>();
         public List<EventData> ReceivedEvents { get; } = new List<EventData>();
+        public List<OperationResponse> ReceivedResponses { get; } = new List<OperationResponse>();
         public StatusCode? LastStatus { get; private set; }
         public event Action<EventData> EventReceived;
         public event Action<StatusCode> StatusChanged;
@@ -110,6 +111,7 @@ namespace Photon.Realtime
 
         public void OnOperationResponse(OperationResponse response)
         {
+            ReceivedResponses.Add(response);
             if (response.OperationCode != OpJoinGame) return;
             if (response.Parameters.TryGetValue(ParamAddress, out var address))
             {
