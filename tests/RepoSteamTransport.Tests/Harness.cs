@@ -3,7 +3,9 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using Photon.Realtime;
+using Photon.Voice.PUN;
 using RepoSteamTransport;
+using RepoSteamTransport.Transport;
 using Steamworks;
 using Xunit;
 
@@ -21,7 +23,7 @@ namespace RepoSteamTransport.Tests
 
     public static class Game
     {
-        public const ulong HostId = 76561198000000001;
+        public const ulong HostId = 76561198000000001, ClientId = 76561198000000002;
         public static readonly Plugin Plugin;
 
         static Game()
@@ -49,19 +51,21 @@ namespace RepoSteamTransport.Tests
             ModConfig.Verbose.Value = false;
             SteamClient.SteamId = HostId;
             SteamLobbyManager.instance = null;
+            SdrFabric.HostSteamId = HostId; // a relay connect as a client overwrites it
         }
 
         public static void Call(string method) =>
             typeof(Plugin).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Plugin, null);
 
-        /// <summary>Runs frames until the condition holds; false on timeout.</summary>
-        public static bool Frames(Func<bool> until, int timeoutMs, params LoadBalancingClient[] clients)
+        /// <summary>Runs frames (Update, then each client's or voice client's Service) until the condition holds; false on timeout.</summary>
+        public static bool Frames(Func<bool> until, int timeoutMs, params object[] clients)
         {
             var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (DateTime.UtcNow < deadline)
             {
                 Call("Update");
-                foreach (var c in clients) c.Service();
+                foreach (var c in clients)
+                    if (c is PunVoiceClient voice) voice.Service(); else ((LoadBalancingClient)c).Service();
                 if (until()) return true;
                 Thread.Sleep(15);
             }
@@ -69,11 +73,11 @@ namespace RepoSteamTransport.Tests
         }
 
         /// <summary>Connects a client with the given settings and joins the room; true once joined.</summary>
-        public static bool Join(LoadBalancingClient client, string room, AppSettings settings = null, params LoadBalancingClient[] others)
+        public static bool Join(LoadBalancingClient client, string room, AppSettings settings = null, params object[] others)
         {
             client.JoinRoom(room);
             if (!client.ConnectUsingSettings(settings ?? new AppSettings())) return false;
-            var all = new LoadBalancingClient[others.Length + 1];
+            var all = new object[others.Length + 1];
             all[0] = client; others.CopyTo(all, 1);
             return Frames(() => client.State == ClientState.Joined, 8000, all);
         }
@@ -83,5 +87,21 @@ namespace RepoSteamTransport.Tests
             foreach (var c in clients) c.Disconnect();
             Frames(() => false, 100, clients);
         }
+
+        /// <summary>What the plug-in logs (to standard output) while the body runs.</summary>
+        public static string Log(Action body)
+        {
+            var old = Console.Out;
+            var writer = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(writer));
+            try { body(); }
+            finally { Console.SetOut(old); }
+            return writer.ToString();
+        }
+
+        /// <summary>Moves a throttle's last tick back, so its next frame runs it.</summary>
+        public static void Expire(Type type, object target, string tickField, int periodMs) =>
+            type.GetField(tickField, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)
+                .SetValue(target, Environment.TickCount - periodMs - 1);
     }
 }

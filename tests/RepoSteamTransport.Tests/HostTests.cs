@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
+using System.Net.Sockets;
+using RepoSteamTransport.Transport;
 using Xunit;
 
 namespace RepoSteamTransport.Tests
@@ -23,6 +25,10 @@ namespace RepoSteamTransport.Tests
             Assert.Equal(1, host.LocalActorNumber);
             Assert.Equal(new[] { 1 }, host.Actors);
             host.StatusChanged -= statuses.Add;
+
+            // Hosting opened the plain UDP listeners and the LAN responder.
+            Assert.Throws<SocketException>(() => new UdpClient(7778));
+            Assert.Equal("127.0.0.1", LanDiscovery.FindHost(Game.HostId, 1000));
             Game.Leave(host);
         }
     }
