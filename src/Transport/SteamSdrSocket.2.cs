@@ -81,7 +81,8 @@ namespace RepoSteamTransport.Transport
                 // Stored so RetryConnect and loopback sends reuse the parsed port.
                 _phasePort = port;
 
-                if (IPAddress.TryParse(spec, out var directIp))
+                // Only a dotted address is an IP: IPAddress.TryParse also takes plain numbers ("0" -> 0.0.0.0).
+                if (spec.Contains('.') && IPAddress.TryParse(spec, out var directIp))
                 {
                     // direct IP: plain UDP to the host address.
                     _mode = Mode.Udp;

@@ -49,6 +49,7 @@ namespace RepoSteamTransport.Tests
             ModConfig.PhotonCompat.Value = true;
             ModConfig.ForceVoiceTransmit.Value = false;
             ModConfig.Verbose.Value = false;
+            ModConfig.ZeroTierAuto.Value = true;
             SteamClient.SteamId = HostId;
             SteamLobbyManager.instance = null;
             SdrFabric.HostSteamId = HostId; // a relay connect as a client overwrites it
