@@ -10,7 +10,8 @@ namespace RepoSteamTransport.Tests
 {
     public class HostTests : TestBase
     {
-        // Job 2 (Host): the game's client, through the patch, joins through the loopback pipe and the virtual server.
+        // Job 2 (Host): the game's client, through the patch, joins through the loopback pipe and the virtual server;
+        // the game server sdr://<own SteamId>:7778 is the ladder's own-SteamId case, back to loopback.
         [Fact]
         public void HostClientJoinsItsOwnRoomAsActorOne()
         {
