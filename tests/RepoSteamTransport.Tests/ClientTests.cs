@@ -10,14 +10,7 @@ namespace RepoSteamTransport.Tests
         [Fact]
         public void ClientByAddressJoinsHostRoomAndEventsPassBothWays()
         {
-            ModConfig.Role.Value = "Host";
-            var host = new LoadBalancingClient();
-            Assert.True(Game.Join(host, "room"));
-
-            ModConfig.Role.Value = "Client";
-            ModConfig.HostAddress.Value = "127.0.0.1";
-            var client = new LoadBalancingClient();
-            Assert.True(Game.Join(client, "room", null, host));
+            var (host, client) = Game.HostAndUdpClient();
             Assert.Equal("sdr://127.0.0.1:7778", client.LoadBalancingPeer.ServerAddress);
             Assert.Equal(2, client.LocalActorNumber);
             Assert.True(Game.Frames(() => host.Actors.Length == 2, 3000, host, client));

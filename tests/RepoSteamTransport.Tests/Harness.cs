@@ -83,6 +83,26 @@ namespace RepoSteamTransport.Tests
             return Frames(() => client.State == ClientState.Joined, 8000, all);
         }
 
+        /// <summary>The host's client joined "room" through loopback; the settings are then a client's.</summary>
+        public static LoadBalancingClient Host()
+        {
+            ModConfig.Role.Value = "Host";
+            var host = new LoadBalancingClient();
+            Assert.True(Join(host, "room"));
+            ModConfig.Role.Value = "Client";
+            return host;
+        }
+
+        /// <summary>The host, and a client by address (HostAddress 127.0.0.1, plain UDP) joined as actor 2.</summary>
+        public static (LoadBalancingClient host, LoadBalancingClient client) HostAndUdpClient()
+        {
+            var host = Host();
+            ModConfig.HostAddress.Value = "127.0.0.1";
+            var client = new LoadBalancingClient();
+            Assert.True(Join(client, "room", null, host));
+            return (host, client);
+        }
+
         public static void Leave(params LoadBalancingClient[] clients)
         {
             foreach (var c in clients) c.Disconnect();

@@ -10,41 +10,34 @@ namespace RepoSteamTransport.Tests
 {
     public class LadderTests : TestBase
     {
-        private static LoadBalancingClient StartHost()
+        /// <summary>Signed in as another player, a client joins the host's room over plain UDP as actor 2.</summary>
+        private static void JoinsOverUdp(LoadBalancingClient host)
         {
-            ModConfig.Role.Value = "Host";
-            var host = new LoadBalancingClient();
-            Assert.True(Game.Join(host, "room"));
-            ModConfig.Role.Value = "Client";
             SteamClient.SteamId = Game.ClientId;
-            return host;
+            var client = new LoadBalancingClient();
+            Assert.True(Game.Join(client, "room", null, host));
+            Assert.Equal("sdr://127.0.0.1:7778", client.LoadBalancingPeer.ServerAddress);
+            Assert.Equal(2, client.LocalActorNumber);
+            Game.Leave(client, host);
         }
 
         // Job 4 (Join by SteamId): the host's LAN responder answers the probe -> direct UDP.
         [Fact]
         public void ClientBySteamIdFindsTheHostOnTheLan()
         {
-            var host = StartHost();
+            var host = Game.Host();
             ModConfig.HostSteamId.Value = Game.HostId.ToString();
-            var client = new LoadBalancingClient();
-            Assert.True(Game.Join(client, "room", null, host));
-            Assert.Equal("sdr://127.0.0.1:7778", client.LoadBalancingPeer.ServerAddress);
-            Assert.Equal(2, client.LocalActorNumber);
-            Game.Leave(client, host);
+            JoinsOverUdp(host);
         }
 
         [Fact]
         public void NoLanAnswerFallsBackToTheLobbysZeroTierAddress()
         {
-            var host = StartHost();
+            var host = Game.Host();
             var lobby = new Lobby(4001) { Owner = new Friend(76561198000000077) };
             lobby.SetData("ztip", "127.0.0.1");
             SteamLobbyManager.instance = new SteamLobbyManager { currentLobby = lobby };
-            var client = new LoadBalancingClient();
-            Assert.True(Game.Join(client, "room", null, host));
-            Assert.Equal("sdr://127.0.0.1:7778", client.LoadBalancingPeer.ServerAddress);
-            Assert.Equal(2, client.LocalActorNumber);
-            Game.Leave(client, host);
+            JoinsOverUdp(host);
         }
 
         [Fact]

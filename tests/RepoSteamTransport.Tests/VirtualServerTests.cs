@@ -9,18 +9,6 @@ namespace RepoSteamTransport.Tests
 {
     public class VirtualServerTests : TestBase
     {
-        private static (LoadBalancingClient host, LoadBalancingClient client) HostAndUdpClient()
-        {
-            ModConfig.Role.Value = "Host";
-            var host = new LoadBalancingClient();
-            Assert.True(Game.Join(host, "room"));
-            ModConfig.Role.Value = "Client";
-            ModConfig.HostAddress.Value = "127.0.0.1";
-            var client = new LoadBalancingClient();
-            Assert.True(Game.Join(client, "room", null, host));
-            return (host, client);
-        }
-
         private static OperationResponse Ask(LoadBalancingClient client, byte op, Dictionary<byte, object> parameters, params LoadBalancingClient[] others)
         {
             client.ReceivedResponses.Clear();
@@ -33,7 +21,7 @@ namespace RepoSteamTransport.Tests
         [Fact]
         public void FragmentedEventArrivesWhole()
         {
-            var (host, client) = HostAndUdpClient();
+            var (host, client) = Game.HostAndUdpClient();
             var big = Enumerable.Range(0, 5000).Select(i => (byte)(i * 7)).ToArray();
             Assert.True(client.RaiseEvent(9, big));
             Assert.True(Game.Frames(() => host.ReceivedEvents.Any(e => e.Code == 9), 3000, host, client));
@@ -48,7 +36,7 @@ namespace RepoSteamTransport.Tests
         [Fact]
         public void PropertiesAreForwardedAndKept()
         {
-            var (host, client) = HostAndUdpClient();
+            var (host, client) = Game.HostAndUdpClient();
             var props = new Hashtable { ["nick"] = "alice", [(byte)1] = 5 };
             Assert.NotNull(Ask(client, 252, new Dictionary<byte, object> { { 251, props }, { 254, 2 } }, host));
             Assert.NotNull(Ask(client, 252, new Dictionary<byte, object> { { 251, new Hashtable { ["map"] = "mine" } } }, host));
@@ -69,7 +57,7 @@ namespace RepoSteamTransport.Tests
         [Fact]
         public void KeyExchangeThenEncryptedOperationsAndOtherOperationsAreAnswered()
         {
-            var (host, client) = HostAndUdpClient();
+            var (host, client) = Game.HostAndUdpClient();
             Assert.True(client.LoadBalancingPeer.EstablishEncryption());
             Assert.True(Game.Frames(() => client.LastStatus == StatusCode.EncryptionEstablished, 3000, host, client));
             client.ReceivedResponses.Clear();
@@ -84,7 +72,7 @@ namespace RepoSteamTransport.Tests
         [Fact]
         public void CachedEventsReplayToLateJoinerTargetedEventsReachOnlyTheTarget()
         {
-            var (host, first) = HostAndUdpClient();
+            var (host, first) = Game.HostAndUdpClient();
             Assert.True(host.RaiseEvent(20, "cached", cache: 4));
             Assert.True(host.RaiseEvent(21, "not cached"));
             Assert.True(Game.Frames(() => first.ReceivedEvents.Any(e => e.Code == 21), 3000, host, first));
@@ -109,7 +97,7 @@ namespace RepoSteamTransport.Tests
         [Fact]
         public void LeaveHandsMasterOverAndDisconnectRemovesTheActor()
         {
-            var (host, first) = HostAndUdpClient();
+            var (host, first) = Game.HostAndUdpClient();
             var second = new LoadBalancingClient();
             Assert.True(Game.Join(second, "room", null, host, first));
             Assert.Equal(0, Ask(host, 254, null, first, second).ReturnCode);
