@@ -40,7 +40,7 @@ namespace Steamworks
     public enum Result { OK = 1, Fail = 2, NoConnection = 3 }
 
     [Flags]
-    public enum SendType { Unreliable = 0, NoNagle = 1, NoDelay = 4, Reliable = 8 }
+    public enum SendType { NoNagle = 1, Reliable = 8 }
 
     public static class SteamNetworkingSockets
     {
@@ -143,12 +143,11 @@ namespace Steamworks
 
 namespace Steamworks.Data
 {
-    public enum ConnectionState { None, Connecting, FindingRoute, Connected, ClosedByPeer, ProblemDetectedLocally }
+    public enum ConnectionState { None, Connecting, Connected, ClosedByPeer, ProblemDetectedLocally }
 
     public struct NetIdentity
     {
         public SteamId SteamId;
-        public override string ToString() => SteamId.ToString();
     }
 
     public struct ConnectionInfo

@@ -4,7 +4,7 @@ namespace UnityEngine
 {
     public class MonoBehaviour { }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Log, Exception }
 
     public static class Application
     {

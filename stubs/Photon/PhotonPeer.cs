@@ -10,15 +10,11 @@ using Photon.SocketServer.Security;
 
 namespace ExitGames.Client.Photon
 {
-    public enum ConnectionProtocol { Udp = 0, Tcp = 1 }
-    public enum DebugLevel { OFF = 0, ERROR = 1, WARNING = 2, INFO = 3, ALL = 5 }
+    public enum ConnectionProtocol { Udp = 0 }
+    public enum DebugLevel { ERROR = 1, WARNING = 2, INFO = 3 }
     public enum PhotonSocketState { Disconnected, Connecting, Connected, Disconnecting }
-    public enum PhotonSocketError { Success, Skipped, NoData, Exception, Busy }
-    public enum StatusCode
-    {
-        Connect = 1024, Disconnect = 1025, Exception = 1026, DisconnectByServerLogic = 1043,
-        EncryptionEstablished = 1048, EncryptionFailedToEstablish = 1049
-    }
+    public enum PhotonSocketError { Success, Skipped, NoData, Exception }
+    public enum StatusCode { Connect = 1024, Disconnect = 1025, DisconnectByServerLogic = 1043, EncryptionEstablished = 1048 }
 
     public struct SendOptions
     {

@@ -94,7 +94,7 @@ namespace ExitGames.Client.Photon
 
     public abstract class IProtocol
     {
-        public enum DeserializationFlags { None, AllowPooledByteArray, WrapIncomingStructs }
+        public enum DeserializationFlags { None }
 
         public abstract void Serialize(StreamBuffer dout, object serObject, bool setType);
         public abstract void SerializeShort(StreamBuffer dout, short serObject, bool setType);

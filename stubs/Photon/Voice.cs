@@ -61,7 +61,7 @@ namespace Photon.Voice
             };
             client.StatusChanged += status =>
             {
-                if (status == StatusCode.DisconnectByServerLogic || status == StatusCode.Exception)
+                if (status == StatusCode.DisconnectByServerLogic)
                     UnityEngine.Debug.LogError("PhotonVoice: voice client disconnected: " + status);
             };
         }
