@@ -412,6 +412,8 @@ namespace RepoSteamTransport.Transport
         /// The local address list is cached for 10 seconds.</summary>
         static string ResolveAdvertiseIp(System.Net.IPAddress remote)
         {
+            // A client on this machine (loopback source) is sent back to the loopback address.
+            if (remote != null && System.Net.IPAddress.IsLoopback(remote)) return remote.ToString();
             int now = System.Environment.TickCount;
             // The list is rebuilt on first use and then at most every 10000 ms. For example,
             // cached at tick 14000, it refreshes once TickCount passes 24000.
@@ -437,8 +439,6 @@ namespace RepoSteamTransport.Transport
                 _localV4Cache = list;
                 _localV4CacheTick = now;
             }
-            // A client on this machine (loopback source) is sent back to the loopback address.
-            if (remote != null && System.Net.IPAddress.IsLoopback(remote)) return remote.ToString();
             if (remote != null && remote.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
             {
                 byte[] rb = remote.GetAddressBytes();

@@ -117,8 +117,7 @@ namespace Photon.Realtime
             {
                 RoomName = response.Parameters[ParamRoomName] as string;
                 _roomToJoin = RoomName;
-                LoadBalancingPeer.Disconnect();
-                State = ClientState.ConnectingToGameServer;
+                State = ClientState.ConnectingToGameServer;   // Connect closes the master connection first
                 if (!LoadBalancingPeer.Connect((string)address, _appId)) State = ClientState.Disconnected;
                 return;
             }
