@@ -63,14 +63,14 @@ namespace RepoSteamTransport.Transport
                     Flags = datagram[off + 2],
                     Size = ReadIntBE(datagram, off + 4),
                     ReliableSeq = ReadIntBE(datagram, off + 8),
-                    Raw = new byte[Math.Min(datagram.Length - off, ReadIntBE(datagram, off + 4))],
                 };
-                if (cmd.Size < 12 || off + cmd.Size > datagram.Length) return false;
+                if (cmd.Size < 12 || cmd.Size > datagram.Length - off) return false;
+                cmd.Raw = new byte[cmd.Size];
                 int extra = 0;
                 if (cmd.Type == CT_SENDUNRELIABLE || cmd.Type == CT_SENDUNSEQUENCED)
                 {
                     extra = 4;
-                    if (off + cmd.Size > datagram.Length) return false;
+                    if (cmd.Size < 16) return false;
                     cmd.UnreliableSeq = ReadIntBE(datagram, off + 12);
                 }
                 Array.Copy(datagram, off, cmd.Raw, 0, cmd.Size);
@@ -214,6 +214,7 @@ namespace RepoSteamTransport.Transport
                 }
                 catch (Exception e)
                 {
+                    _hostRunning = false; // a later start may try again
                     if (Plugin.Verbose) Plugin.Log?.LogWarning("[LanDiscovery] host responder stopped: " + e.Message);
                 }
             })

@@ -137,6 +137,7 @@ namespace RepoSteamTransport.Transport
             if (Plugin.Verbose)
                 Plugin.Log.LogWarning($"[SDR host:{VirtualPort}] connection {info.Identity.SteamId} closed ({info.State}, end={info.EndReason})");
             Connections.TryRemove(connection.Id, out _);
+            base.OnDisconnected(connection, info);
         }
 
         private int _loggedMessages = 0;

@@ -45,8 +45,8 @@ namespace RepoSteamTransport.Transport
         // ---------------- Common parameter codes ----------------
         private const byte PkGameId = 255;          // join: game name
         private const byte PkActorNr = 254;
-        private const byte PkTargetActorNr = 253; // target actor of RaiseEvent / PropertiesChanged
-        private const byte PkActors = 252;      // "Actor[]" - int array of actor numbers
+        private const byte PkTargetActorNr = 253; // target actor of PropertiesChanged
+        private const byte PkActors = 252;      // "Actor[]" - int array of actor numbers (RaiseEvent: the target actors)
         private const byte PkProperties = 251;  // Hashtable - partial or complete properties
         private const byte PkBroadcast = 250;
         private const byte PkActorProperties = 249;
@@ -210,7 +210,7 @@ namespace RepoSteamTransport.Transport
                             lock (Lock) session.ResetForNewIncarnation();
                         }
                         session.Challenge = challenge;
-                        session.LastDispatchedSeq = 0;
+                        session.LastDispatchedSeq.Clear(); session.DispatchedAbove.Clear();
                         byte[] vc = EnetCodec.BuildVerifyConnect(cmd.Raw);
                         byte[] res = EnetCodec.BuildDatagram(
                             session.PeerId, TimeInt, session.Challenge, new List<byte[]> { vc });
@@ -257,15 +257,14 @@ namespace RepoSteamTransport.Transport
                         {
                             lock (Lock)
                             {
-                                if (cmd.ReliableSeq <= session.LastDispatchedSeq)
+                                // Schon ausgewertete Sequenz dieses Kanals = Duplikat
+                                if (!session.MarkDispatched(cmd.Channel, cmd.ReliableSeq))
                                 {
                                     // Retry: wir haben schon geantwortet - nur ACKen
                                     if (Plugin.Verbose)
-                                        Plugin.Log.LogWarning($"[vserver:{sourceKey}] retry of reliable seq={cmd.ReliableSeq} (<= {session.LastDispatchedSeq}) - ack only (client did not accept our response!)");
+                                        Plugin.Log.LogWarning($"[vserver:{sourceKey}] retry of reliable seq={cmd.ReliableSeq} on channel {cmd.Channel} - ack only (client did not accept our response!)");
                                     break;
                                 }
-                                // seq <= LastDispatchedSeq wird als Duplikat verworfen
-                                session.LastDispatchedSeq = cmd.ReliableSeq;
                             }
                         }
                         if (isSdr && Plugin.Verbose) Plugin.Log.LogInfo($"[vserver:{sourceKey}] reliable op seq={cmd.ReliableSeq} {cmd.Size}B");
@@ -291,15 +290,14 @@ namespace RepoSteamTransport.Transport
                         EnetCodec.IncomingCommand whole;
                         lock (Lock)
                         {
-                            // Fragment einer schon ausgewerteten Nachricht: nur ACKen
-                            if (fragStart <= session.LastDispatchedSeq) break;
+                            // Jedes Fragment traegt seine eigene Sequenz; ein schon erhaltenes nur ACKen
+                            if (!session.MarkDispatched(cmd.Channel, cmd.ReliableSeq)) break;
                             if (!session.Fragments.TryGetValue(fragStart, out var frag))
                                 session.Fragments[fragStart] = frag = (new byte[EnetCodec.ReadIntBE(cmd.Payload, 12)], new HashSet<int>());
                             Buffer.BlockCopy(cmd.Payload, 20, frag.Data, EnetCodec.ReadIntBE(cmd.Payload, 16), cmd.Payload.Length - 20);
                             frag.Numbers.Add(EnetCodec.ReadIntBE(cmd.Payload, 8));
                             if (frag.Numbers.Count < fragCount) break;
                             session.Fragments.Remove(fragStart);
-                            session.LastDispatchedSeq = fragStart;
                             whole = new EnetCodec.IncomingCommand { Type = EnetCodec.CT_SENDRELIABLE, Channel = cmd.Channel,
                                 Flags = cmd.Flags, Size = 12 + frag.Data.Length, ReliableSeq = fragStart, Payload = frag.Data };
                         }
@@ -777,20 +775,20 @@ namespace RepoSteamTransport.Transport
                     }
                     int nowTick = Environment.TickCount;
                     peers.RemoveAll(g => nowTick - g.LastRecvTick <= 30000);
+                    // Actor-Nummer + Props einer zu entfernenden Session desselben Clients uebernehmen
+                    // (vor dem Entfernen, das Actor auf null setzt).
+                    int existingActorNr = 0; Hashtable inheritedProps = null;
+                    foreach (var p in peers)
+                    {
+                        if (p.Actor != null && (existingActorNr == 0 || p.Actor.ActorNr < existingActorNr))
+                        { existingActorNr = p.Actor.ActorNr; inheritedProps = p.Actor.Props; }
+                    }
                     foreach (var stale in peers)
                     {
                         if (Plugin.Verbose) Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] ghost cleanup: evicting stale actor {stale.Actor?.ActorNr.ToString() ?? "?"} of same client ({stale.SourceKey})");
                         RemoveActorFromRoom(stale);
                         if (!string.Equals(stale.SourceKey, session.SourceKey, StringComparison.Ordinal))
                             Sessions.Remove(stale.SourceKey);
-                    }
-
-                    // Actor-Nummer + Props einer entfernten Session desselben Clients uebernehmen.
-                    int existingActorNr = 0; Hashtable inheritedProps = null;
-                    foreach (var p in peers)
-                    {
-                        if (p.Actor != null && (existingActorNr == 0 || p.Actor.ActorNr < existingActorNr))
-                        { existingActorNr = p.Actor.ActorNr; inheritedProps = p.Actor.Props; }
                     }
                     if (existingActorNr > 0)
                     {
@@ -817,8 +815,8 @@ namespace RepoSteamTransport.Transport
             joinResp.Add(PkActors, actorNumbers);
             // RP_GameProperties at index 248
             joinResp.Add(PkGameProperties, room.GameProps);
-            // RP_ActorProperties at index 249
-            joinResp.Add(PkActorProperties, actor.Props);
+            // RP_ActorProperties at index 249, by actor number
+            joinResp.Add(PkActorProperties, new Hashtable { [actor.ActorNr] = actor.Props });
 
             QueueOperationResponse(session, req.OperationCode, joinResp, payloads, encrypted);
             if (Plugin.Verbose)
@@ -923,7 +921,7 @@ namespace RepoSteamTransport.Transport
             byte evCode = evObj is byte eb ? eb : Convert.ToByte(evObj ?? (byte)0);
             int cache = req.Parameters.TryGetValue(247, out var cv) ? Convert.ToInt32(cv) : 0;
             int receiver = req.Parameters.TryGetValue(246, out var rv) ? Convert.ToInt32(rv ?? 0) : 0;
-            int target = req.Parameters.TryGetValue(PkTargetActorNr, out var tv) ? Convert.ToInt32(tv ?? 0) : 0;
+            int[] targets = req.Parameters.TryGetValue(PkActors, out var tv) ? tv as int[] : null;
 
             var room = session.Room;
             if (room == null)
@@ -954,7 +952,7 @@ namespace RepoSteamTransport.Transport
                     object vKeyObj = null;
                     if (req.Parameters.TryGetValue(PkData, out var d245)) vKeyObj = d245;
                     else if (req.Parameters.TryGetValue(PkEvCode, out var d244)) vKeyObj = d244;
-                    if (vKeyObj == null) { RelayEventRaw(room, session, evCode, senderActorNr, cache, rawBody, target, receiver); return; }
+                    if (vKeyObj == null) { RelayEventRaw(room, session, evCode, senderActorNr, cache, rawBody, targets, receiver); return; }
                     var p = new ParameterDictionary();
                     p.Add(PkData, vKeyObj);
                     var evBody = BuildEventBody(evCode, p);
@@ -977,23 +975,23 @@ namespace RepoSteamTransport.Transport
                         int vf = session.VoiceFramesSent;
                         if (vf == 1 || vf % 500 == 0) { if (Plugin.Verbose && Plugin.Verbose) Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] -> Ev 203 (voice) from {senderActorNr}: {vf} frames so far"); }
                     }
-                    if (target > 0)
+                    if (targets != null)
                     {
                         lock (Lock)
                         {
-                            var tgt = room.Actors.Find(x => x.ActorNr == target);
-                            if (tgt?.Session != null && tgt.Session != session) SendEventRaw(tgt.Session, me);
+                            foreach (var tgt in room.Actors.FindAll(x => Array.IndexOf(targets, x.ActorNr) >= 0))
+                                if (tgt.Session != null && tgt.Session != session) SendEventRaw(tgt.Session, me);
                         }
                     }
                     else BroadcastEventRaw(session, me);
                     return;
                 }
-                RelayEventRaw(room, session, evCode, senderActorNr, cache, rawBody, target, receiver);
+                RelayEventRaw(room, session, evCode, senderActorNr, cache, rawBody, targets, receiver);
                 return;
             }
-            RelayEventRaw(room, session, evCode, senderActorNr, cache, rawBody, target, receiver);
+            RelayEventRaw(room, session, evCode, senderActorNr, cache, rawBody, targets, receiver);
         }
-        private static void RelayEventRaw(VRoom room, ClientSession session, byte evCode, int sender, int cache, byte[] rawBody, int target, int receiver)
+        private static void RelayEventRaw(VRoom room, ClientSession session, byte evCode, int sender, int cache, byte[] rawBody, int[] targets, int receiver)
         {
             int oldLen = (rawBody.Length >= 3) ? ((rawBody[1] << 8) | rawBody[2]) : 0;
             int newLen = oldLen + 1;
@@ -1008,18 +1006,18 @@ namespace RepoSteamTransport.Transport
             me[o + 4] = (byte)(sender >> 8);
             me[o + 5] = (byte)sender;
 
-            // Cache actions 4/5 are room-level. target selects the destination
-            // actor for ordinary events but is not a cache discriminator.
+            // Cache actions 4/5 are room-level. targets select the destination
+            // actors for ordinary events but are not a cache discriminator.
             if (cache == 4 || cache == 5)
                 lock (Lock) { room.Cache.Add(new CachedEvent { EvCode = evCode, Sender = sender, RawBody = me }); }
 
-            if (target > 0)
+            if (targets != null)
             {
-                // Gezieltes Event nur an den Zielactor
+                // Gezieltes Event nur an die Zielactors
                 lock (Lock)
                 {
-                    var tgt = room.Actors.Find(x => x.ActorNr == target);
-                    if (tgt?.Session != null && tgt.Session != session) SendEventRaw(tgt.Session, me);
+                    foreach (var tgt in room.Actors.FindAll(x => Array.IndexOf(targets, x.ActorNr) >= 0))
+                        if (tgt.Session != null && tgt.Session != session) SendEventRaw(tgt.Session, me);
                 }
             }
             else BroadcastEventRaw(session, me);
@@ -1032,7 +1030,7 @@ namespace RepoSteamTransport.Transport
                 return;
             }
             if (Plugin.Verbose && Plugin.Verbose)
-                Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] -> Ev {evCode} (raw forward) from {sender} receiver={receiver} target={target} cache={cache} to others");
+                Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] -> Ev {evCode} (raw forward) from {sender} receiver={receiver} targets={(targets == null ? "-" : string.Join(",", targets))} cache={cache} to others");
           }
 
         private static void HandleLeave(ClientSession session, OperationRequest req,
@@ -1054,8 +1052,7 @@ namespace RepoSteamTransport.Transport
                 p[PkGameProperties] = room.GameProps;
                 var actorProps = new Hashtable();
                 foreach (var a in room.Actors)
-                    foreach (System.Collections.DictionaryEntry de in a.Props)
-                        actorProps[de.Key] = de.Value;
+                    actorProps[a.ActorNr] = a.Props;
                 p[PkActorProperties] = actorProps;
             }
             QueueOperationResponse(session, req.OperationCode, p, payloads, encrypted);
@@ -1277,9 +1274,11 @@ namespace RepoSteamTransport.Transport
             public VActor Actor;
             public string Address, AdvertiseAddress;
             public int Port;
-            // seq <= LastDispatchedSeq = retry, wird per ACK bestaetigt,
-            // aber NICHT erneut ausgewertet.
-            public int LastDispatchedSeq;
+            // ENet zaehlt Sequenzen pro Kanal: LastDispatchedSeq = bis hierhin alles ausgewertet,
+            // DispatchedAbove = einzeln ausgewertete darueber (Verlust/Reihenfolge). Eine schon
+            // ausgewertete Sequenz = retry, wird per ACK bestaetigt, aber NICHT erneut ausgewertet.
+            public readonly Dictionary<byte, int> LastDispatchedSeq = new Dictionary<byte, int>();
+            public readonly HashSet<(byte, int)> DispatchedAbove = new HashSet<(byte, int)>();
             public int LastRecvTick;                  // session timeout
             public int VoiceFramesSent, VoiceFramesSentPrev; public bool AckDumped, OurAckDumped;
             // zwischengespeicherte Raum-Events fuer einen Neuankoemmling
@@ -1295,6 +1294,16 @@ namespace RepoSteamTransport.Transport
             // unvollstaendige fragmentierte Nachrichten nach Start-Sequenz
             public readonly Dictionary<int, (byte[] Data, HashSet<int> Numbers)> Fragments = new Dictionary<int, (byte[] Data, HashSet<int> Numbers)>();
 
+            /// <summary>Markiert seq auf dem Kanal als ausgewertet; false, wenn sie es schon war.</summary>
+            public bool MarkDispatched(byte channel, int seq)
+            {
+                LastDispatchedSeq.TryGetValue(channel, out int last);
+                if (seq <= last || !DispatchedAbove.Add((channel, seq))) return false;
+                while (DispatchedAbove.Remove((channel, last + 1))) last++;
+                LastDispatchedSeq[channel] = last;
+                return true;
+            }
+
             public void TrackUnacked(int seq, byte[] cmd)
             {
                 int now = Environment.TickCount;
@@ -1306,7 +1315,7 @@ namespace RepoSteamTransport.Transport
             /// <summary>Setzt den Sitzungsstand fuer eine neue Verbindung zurueck.</summary>
             public void ResetForNewIncarnation()
             {
-                LastDispatchedSeq = 0;
+                LastDispatchedSeq.Clear(); DispatchedAbove.Clear();
                 NextServerReliableSeq = 1;
                 Crypto = null;
                 UnackedCmds.Clear();

@@ -69,10 +69,10 @@ namespace Photon.Realtime
         private bool SendJoin() =>
             LoadBalancingPeer.SendOperation(OpJoinGame, new Dictionary<byte, object> { { ParamRoomName, _roomToJoin } }, SendOptions.SendReliable);
 
-        public bool RaiseEvent(byte eventCode, object content, bool reliable = true, int targetActor = 0, byte cache = 0)
+        public bool RaiseEvent(byte eventCode, object content, bool reliable = true, int[] targetActors = null, byte cache = 0)
         {
             var parameters = new Dictionary<byte, object> { { 244, eventCode }, { 245, content } };
-            if (targetActor > 0) parameters[253] = targetActor;
+            if (targetActors != null) parameters[252] = targetActors;
             if (cache > 0) parameters[247] = cache;
             return LoadBalancingPeer.SendOperation(OpRaiseEvent, parameters, reliable ? SendOptions.SendReliable : SendOptions.SendUnreliable);
         }

@@ -76,6 +76,14 @@ namespace RepoSteamTransport.Tests
             Send(0x1111, EnetCodec.BuildPing());
             Assert.Contains(Receive(300), c => c.Type == EnetCodec.CT_PING);
 
+            // ENet counts reliable sequences per channel, and a command may arrive ahead of a lost one:
+            // each is answered once.
+            foreach (var (channel, seq, answered) in new[] { (1, 1, true), (0, 3, true), (0, 2, true), (0, 3, false) })
+            {
+                Send(0x1111, EnetCodec.BuildReliablePayload((byte)channel, seq, new byte[] { 0xF3, 0 }));
+                Assert.Equal(answered, Receive(300).Any(c => c.Type == EnetCodec.CT_SENDRELIABLE));
+            }
+
             // A new challenge resets the session: reliable seq 1 counts again, and the server's own sequence restarts.
             Send(0x2222, connect);
             Receive(200);
@@ -83,6 +91,19 @@ namespace RepoSteamTransport.Tests
             Assert.Contains(Receive(300), c => c.Type == EnetCodec.CT_SENDRELIABLE && c.ReliableSeq == answer.ReliableSeq && c.Payload.SequenceEqual(new byte[] { 0xF3, 1 }));
             Send(0x2222, EnetCodec.BuildDisconnect());
             _udp.Dispose();
+        }
+
+        // A command whose size field reads negative, and an unreliable command too short for its
+        // sequence number at the datagram's end, make the datagram malformed.
+        [Fact]
+        public void CommandSizesThatDoNotFitAreRefused()
+        {
+            var negative = EnetCodec.BuildPing();
+            EnetCodec.WriteIntBE(negative, 4, -12);
+            var shortUnreliable = EnetCodec.BuildPing();
+            shortUnreliable[0] = EnetCodec.CT_SENDUNRELIABLE;
+            foreach (var cmd in new[] { negative, shortUnreliable })
+                Assert.False(EnetCodec.TryParseDatagram(EnetCodec.BuildDatagram(0, 1, 1, new List<byte[]> { cmd }), out _, out _, out _, out _));
         }
     }
 }

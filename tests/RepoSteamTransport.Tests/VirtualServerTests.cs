@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using ExitGames.Client.Photon;
 using Photon.Realtime;
 using RepoSteamTransport.Transport;
@@ -47,11 +49,20 @@ namespace RepoSteamTransport.Tests
 
             var response = Ask(client, 251, new Dictionary<byte, object>(), host);
             Assert.NotNull(response);
-            var actorProps = (Hashtable)response.Parameters[249];
+            var actorProps = (Hashtable)((Hashtable)response.Parameters[249])[2];
             Assert.Equal(("alice", 5), (actorProps["nick"], actorProps[(byte)1]));
             var roomProps = (Hashtable)response.Parameters[248];
             Assert.Equal((1, "mine"), (roomProps[(byte)248], roomProps["map"]));
-            Game.Leave(client, host);
+
+            // The same client (same address), silent for over 30 s, joins again: it gets its actor number and properties back.
+            var sessions = (System.Collections.IDictionary)typeof(VirtualServer).GetField("Sessions", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            foreach (var session in sessions.Values)
+                session.GetType().GetField("LastRecvTick").SetValue(session, Environment.TickCount - 31000);
+            var again = new LoadBalancingClient();
+            Assert.True(Game.Join(again, "room", null, host));
+            Assert.Equal(2, again.LocalActorNumber);
+            Assert.Equal("alice", ((Hashtable)((Hashtable)again.ReceivedResponses.Last(r => r.OperationCode == 226).Parameters[249])[2])["nick"]);
+            Game.Leave(again, client, host);
         }
 
         [Fact]
@@ -82,7 +93,7 @@ namespace RepoSteamTransport.Tests
             Assert.Equal(("cached", 1), (late.ReceivedEvents.First(e => e.Code == 20).CustomData, late.ReceivedEvents.First(e => e.Code == 20).Sender));
             Assert.DoesNotContain(late.ReceivedEvents, e => e.Code == 21);
 
-            Assert.True(host.RaiseEvent(22, "for 3", targetActor: 3));
+            Assert.True(host.RaiseEvent(22, "for 3", targetActors: new[] { 3 }));
             Assert.True(Game.Frames(() => late.ReceivedEvents.Any(e => e.Code == 22), 3000, host, first, late));
             Game.Frames(() => false, 200, host, first, late);
             Assert.DoesNotContain(first.ReceivedEvents, e => e.Code == 22);
