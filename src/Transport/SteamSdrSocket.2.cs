@@ -250,7 +250,6 @@ namespace RepoSteamTransport.Transport
                     if (Plugin.Verbose) Plugin.Log.LogWarning($"[SteamSdrSocket] Steam P2P failed after {_retries - 1} attempt(s) -> ZeroTier fallback {zeroTierIp}:{_phasePort}");
                     // The old manager is detached and closed before the switch. _clientMgr is cleared
                     // only once the UDP client is connected, and a failed connect leaves Mode.None.
-                    if (_clientMgr != null) _clientMgr.Owner = null;
                     SdrFabric.DisconnectClient(_clientMgr);
                     _mode = Mode.Udp;
                     try
@@ -277,7 +276,6 @@ namespace RepoSteamTransport.Transport
             // This blocks the calling thread for 1.2 s before each relay attempt.
             Thread.Sleep(1200);
             // The failed manager is detached and closed, so it can no longer establish or close this socket.
-            if (_clientMgr != null) _clientMgr.Owner = null;
             SdrFabric.DisconnectClient(_clientMgr);
             var mgr = SdrFabric.ConnectClient(_hostId, _phasePort);
             if (mgr == null) return false;

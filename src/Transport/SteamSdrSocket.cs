@@ -606,6 +606,7 @@ namespace RepoSteamTransport.Transport
         public static void DisconnectClient(HostConnection mgr)
         {
             if (mgr == null) return;
+            mgr.Owner = null; // detached: its close starts no retry and reports nothing to the socket
             // The manager is removed before Close. An OnDisconnected raised by the close then
             // finds nothing to remove, and List.Remove is a no-op on a missing item.
             Clients.Remove(mgr);
