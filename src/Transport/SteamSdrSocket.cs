@@ -1,641 +1,471 @@
 using System;
-using System.Reflection;
-using UnityEngine;
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using ExitGames.Client.Photon;
 using Steamworks;
 using Steamworks.Data;
 
 namespace RepoSteamTransport.Transport
 {
     /// <summary>
-    /// Raw incoming relay data from one client, tagged with the identity that
-    /// sent it and the virtual port it was addressed to. Lets us route
-    /// datagrams from different players to different VirtualServer instances.
+    /// sdr:// IPhotonSocket: carries Photon's UDP datagrams over Steam networking sockets,
+    /// a private loopback into <see cref="SdrFabric"/>, or plain UDP to the host.
     /// </summary>
-    public readonly struct RemoteDatagram
+    public class SteamSdrSocket : IPhotonSocket
     {
-        public readonly byte[] Data;
-        public readonly ulong SteamId;
-        public readonly int VirtualPort;
-        public readonly Connection Connection;
-        /// <summary>"sdr:{steamId}:{virtualPort}" – stable key for routing.</summary>
-        public string SourceKey => "sdr:" + SteamId + ":" + VirtualPort;
-        /// <summary>
-        /// Data is stored by reference. HostListener always passes a freshly copied buffer.
-        /// </summary>
-        public RemoteDatagram(byte[] data, ulong steamId, int virtualPort, Connection connection)
-        {
-            Data = data;
-            SteamId = steamId;
-            VirtualPort = virtualPort;
-            Connection = connection;
-        }
-    }
+        private enum Mode { None, Loopback, Client, Udp }
 
-    /// <summary>
-    /// Accepts incoming relayed connections (SDR server side) on one virtual port
-    /// and queues every received datagram for <see cref="SdrFabric.Pump"/>.
-    /// </summary>
-    public class HostListener : SocketManager
-    {
-        public int VirtualPort;
-        public System.Collections.Concurrent.ConcurrentQueue<RemoteDatagram> Inbox =
-            new System.Collections.Concurrent.ConcurrentQueue<RemoteDatagram>();
-        public System.Collections.Concurrent.ConcurrentDictionary<uint, Connection> Connections =
-            new System.Collections.Concurrent.ConcurrentDictionary<uint, Connection>();
-
-        private string Key(ulong steamId) => "sdr:" + steamId + ":" + VirtualPort;
+        private Mode _mode = Mode.None;
+        private HostConnection _clientMgr;
+        private ulong _hostId;
+        private int _retries;
 
         /// <summary>
-        /// Reflection handles used to attach each accepted connection to the
-        /// listen socket's poll group, so that <see cref="SocketManager.Receive"/>
-        /// picks up its messages.
+        /// The queue is unbounded. It is filled by the UDP thread or fabric callbacks and drained
+        /// only by PumpLoop.
         /// </summary>
-        private static readonly System.Reflection.FieldInfo PollGroupField =
-            typeof(Steamworks.SocketManager).GetField("pollGroup", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        private readonly ConcurrentQueue<byte[]> _inbound = new ConcurrentQueue<byte[]>();
+        private Thread _pumpThread;
+        private Thread _udpThread;
+        private UdpClient _udp;
+        private readonly object _stateLock = new object();
+        private int _sendsLogged;
+        private int _skipsLogged;
         /// <summary>
-        /// This initializer must stay above SetPollGroup. Static field initializers run in textual
-        /// order, so ResolveSetPollGroup would read a null singleton if the two were swapped.
+        /// This default holds until Connect parses a port.
         /// </summary>
-        private static readonly object InternalSingleton = ResolveInternal();
+        private int _phasePort = 7777;
 
-        private static object ResolveInternal()
+        public SteamSdrSocket(PeerBase peer) : base(peer)
         {
-            try
-            {
-                // Every reflection failure here yields null rather than throwing, so a library
-                // without this property simply disables poll-group attachment.
-                var prop = typeof(Steamworks.SteamNetworkingSockets).GetProperty("Internal",
-                    System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-                return prop?.GetValue(null);
-            }
-            catch { return null; }
-        }
-        private static readonly System.Reflection.MethodInfo SetPollGroup = ResolveSetPollGroup();
-        private static System.Reflection.MethodInfo ResolveSetPollGroup()
-        {
-            try
-            {
-                var inst = InternalSingleton;
-                return inst?.GetType().GetMethod("SetConnectionPollGroup",
-                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-            }
-            catch { return null; }
-        }
-        private static System.Reflection.MethodInfo ResolveGetConnectionInfo()
-        {
-            try
-            {
-                var inst = InternalSingleton;
-                return inst?.GetType().GetMethod("GetConnectionInfo",
-                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-            }
-            catch { return null; }
+            if (ReportDebugOfLevel(DebugLevel.INFO))
+                EnqueueDebugReturn(DebugLevel.INFO, "SteamSdrSocket created");
         }
 
-        public override void OnConnecting(Connection connection, ConnectionInfo info)
+        public override bool Connect()
         {
-            // Every incoming connection is accepted, with no check on the sender.
-            if (Plugin.Verbose)
-                Plugin.Log.LogInfo($"[SDR host:{VirtualPort}] incoming from {info.Identity.SteamId} -> accept");
-            // Tracked by connection id before Accept. The diagnostics dump and ConnectionsAny read
-            // this map, and OnDisconnected removes the entry.
-            Connections[connection.Id] = connection;
-            var acceptResult = connection.Accept();
-            if (Plugin.Verbose)
-                Plugin.Log.LogInfo($"[SDR host:{VirtualPort}] accept result: {acceptResult}");
-            try
+            lock (_stateLock)
             {
-                // The listener's poll group is read by reflection. Any null along the way skips
-                // the attach, and any exception is only logged. In both cases the connection stays
-                // accepted and tracked.
-                var pg = PollGroupField?.GetValue(this);
-                if (pg != null && SetPollGroup != null && InternalSingleton != null)
+                // The lock covers only this check and set; the rest of Connect runs unlocked.
+                if (State != PhotonSocketState.Disconnected)
                 {
-                    var ok = SetPollGroup.Invoke(InternalSingleton, new object[] { connection, pg });
-                    if (Plugin.Verbose)
-                        Plugin.Log.LogInfo($"[SDR host:{VirtualPort}] connection attached to poll group, steam_ok={ok}");
+                    Listener.DebugReturn(DebugLevel.ERROR, "SteamSdrSocket.Connect(): already in state " + State);
+                    return false;
                 }
-                else if (Plugin.Verbose)
-                    Plugin.Log.LogWarning($"[SDR host:{VirtualPort}] poll group reflection unavailable: singleton={InternalSingleton != null}, method={SetPollGroup != null}");
+                // Connecting from here on, so a receive thread started below runs before OnEstablished.
+                State = PhotonSocketState.Connecting;
             }
-            catch (Exception ex)
+
+            // A null address becomes empty and ends at the unsupported-address error.
+            string addr = this.peerBase.ServerAddress ?? "";
+            if (Plugin.Verbose) Plugin.Log.LogInfo("[SteamSdrSocket] connecting to '" + addr + "'");
+
+            // sdr: forms:
+            //   sdr://<ip>:port             direct UDP to the given address
+            //   sdr://loopback              host peer -> private direct loopback (zero Steam)
+            //   sdr://<steamid64>           LAN discovery, ZeroTier fallback, then Steam relay
+            // Ports come as a ":port" suffix.
+            const string sdrScheme = "sdr://";
+            if (addr.StartsWith(sdrScheme, StringComparison.OrdinalIgnoreCase))
             {
-                if (Plugin.Verbose)
-                    Plugin.Log.LogWarning($"[SDR host:{VirtualPort}] poll group attach failed: {ex.Message}");
-            }
-        }
-
-        public override void OnConnected(Connection connection, ConnectionInfo info)
-        {
-            base.OnConnected(connection, info);
-            if (Plugin.Verbose)
-                Plugin.Log.LogInfo($"[SDR host:{VirtualPort}] connection established with {info.Identity.SteamId}");
-        }
-
-        public override void OnDisconnected(Connection connection, ConnectionInfo info)
-        {
-            if (Plugin.Verbose)
-                Plugin.Log.LogWarning($"[SDR host:{VirtualPort}] connection {info.Identity.SteamId} closed ({info.State}, end={info.EndReason})");
-            Connections.TryRemove(connection.Id, out _);
-            base.OnDisconnected(connection, info);
-        }
-
-        private int _loggedMessages = 0;
-        public override void OnMessage(Connection connection, NetIdentity identity, IntPtr data, int size,
-                                        long messageNum, long recvTime, int channel)
-        {
-            // The pointer refers to a native message buffer, so a managed copy is queued. That
-            // lets the data outlive the callback until Pump drains the inbox.
-            var buf = new byte[size];
-            System.Runtime.InteropServices.Marshal.Copy(data, buf, 0, size);
-            Inbox.Enqueue(new RemoteDatagram(buf, identity.SteamId, VirtualPort, connection));
-            // The counter stops at 8 whether or not Verbose is on, so only the first eight
-            // datagrams per listener can ever be logged.
-            if (_loggedMessages < 8)
-            {
-                _loggedMessages++;
-                if (Plugin.Verbose)
-                    Plugin.Log.LogInfo($"[SDR host:{VirtualPort}] got datagram #{_loggedMessages}: {size}B from {identity.SteamId}");
-            }
-        }
-    }
-
-    /// <summary>
-    /// SendSocket/ReceiveSocket equivalent for SDR: owns the client relay
-    /// connection manager, a receive queue fed by Pump() and a send path.
-    /// </summary>
-    public class HostConnection : ConnectionManager
-    {
-        /// <summary>
-        /// Set true only in OnConnected and cleared on disconnect. OnDisconnected uses it to tell a
-        /// live session from a failed connect.
-        /// </summary>
-        public bool Established = false;
-        public System.Action OnEstablished;
-        /// <summary>Invoked once when the link dies (after a successful connection).</summary>
-        public System.Action OnClosed;
-        /// <summary>Optional sink: Pump() drains the inbox into it in arrival order.</summary>
-        public System.Action<byte[]> DataSink;
-        public SteamSdrSocket Owner;
-        public System.Collections.Concurrent.ConcurrentQueue<byte[]> Inbox =
-            new System.Collections.Concurrent.ConcurrentQueue<byte[]>();
-
-        public override void OnConnected(ConnectionInfo info)
-        {
-            if (Plugin.Verbose)
-                Plugin.Log.LogInfo($"[SDR client] connected to host {info.Identity.SteamId}");
-            base.OnConnected(info);
-            Established = true;
-            OnEstablished?.Invoke();
-        }
-
-        public override void OnDisconnected(ConnectionInfo info)
-        {
-            if (Plugin.Verbose)
-                Plugin.Log.LogWarning($"[SDR client] disconnected from host ({info.State}, end={info.EndReason}, established={Established}, owner={Owner != null})");
-            // Capture the flag before clearing it. It decides below whether this is the loss of a
-            // live session or a failed first connect.
-            bool wasEstablished = Established;
-            Established = false;
-            // A dead ConnectionManager is useless: drop it from SdrFabric so the pump no longer services it.
-            SdrFabric.ClientDied(this);
-            // Without an Owner, neither OnClosed nor a retry happens. The manager was still
-            // removed from the fabric above.
-            if (Owner == null) return;
-            if (wasEstablished)
-            {
-                // Clean or abnormal close of a live session: let Photon react (Disconnected -> reconnect UI).
-                OnClosed?.Invoke();
-                return;
-            }
-            // Initial connect timed out / failed before the link was established.
-            // Retry on a fresh SDR connection; only report the close if no retry was started.
-            if (Owner != null && Owner.RetryConnect()) return;
-            OnClosed?.Invoke();
-        }
-
-        public override void OnMessage(IntPtr data, int size, long messageNum, long recvTime, int channel)
-        {
-            var buf = new byte[size];
-            System.Runtime.InteropServices.Marshal.Copy(data, buf, 0, size);
-            Inbox.Enqueue(buf);
-        }
-    }
-
-    /// <summary>
-    /// Static glue between Unity and Steamworks. Steam sockets are serviced from
-    /// <see cref="Pump"/>; the plain-UDP listeners are serviced by <see cref="PumpUdpLoop"/>.
-    /// </summary>
-    public static class SdrFabric
-    {
-        internal static readonly object Sync = new object();
-        private static readonly System.Collections.Generic.List<HostListener> Hosts = new System.Collections.Generic.List<HostListener>();
-        private static readonly System.Collections.Generic.List<HostConnection> Clients = new System.Collections.Generic.List<HostConnection>();
-        static readonly System.Collections.Generic.List<System.Net.Sockets.UdpClient> UdpListeners = new System.Collections.Generic.List<System.Net.Sockets.UdpClient>();
-        static readonly System.Collections.Concurrent.ConcurrentDictionary<string, System.Net.IPEndPoint> UdpPeers = new System.Collections.Concurrent.ConcurrentDictionary<string, System.Net.IPEndPoint>();
-        private static readonly System.Collections.Generic.List<LoopbackPipe> Loopbacks = new System.Collections.Generic.List<LoopbackPipe>();
-        public static ulong HostSteamId;
-        static string _publishedZtIp = null;
-        static System.Collections.Generic.List<System.Net.IPAddress> _localV4Cache = null;
-        static long _localV4CacheTick = -10000;
-
-        /// <summary>
-        /// Local stand-in for an SDR link. Datagrams sent via <see cref="LoopbackSend"/>
-        /// are delivered into the VirtualServer for that virtual port; whatever the server
-        /// sends goes to the registered client sink.
-        /// </summary>
-        private sealed class LoopbackPipe
-        {
-            public int Port;
-            public System.Action<byte[]> Sink;   // Photon client data sink
-            public System.Collections.Concurrent.ConcurrentQueue<byte[]> ClientToServer =
-                new System.Collections.Concurrent.ConcurrentQueue<byte[]>();
-        }
-
-        public static void StartLoopback(int port, System.Action<byte[]> sink)
-        {
-            foreach (var p in Loopbacks)
-            {
-                // A second call for the same port only swaps the sink. It returns before
-                // StartHost, so hosting is started only for a new port.
-                if (p.Port == port) { p.Sink = sink; return; }
-            }
-            Loopbacks.Add(new LoopbackPipe { Port = port, Sink = sink });
-            StartHost();
-        }
-
-        public static void LoopbackSend(int port, byte[] datagram)
-        {
-            foreach (var p in Loopbacks)
-            {
-                // A port with no pipe drops the datagram silently.
-                if (p.Port == port) { p.ClientToServer.Enqueue(datagram); return; }
-            }
-        }
-
-        public static void UnregisterLoopbackSink(System.Action<byte[]> sink)
-        {
-            // The pipe is kept with a null sink. Later sends to its port are still queued and then
-            // discarded by Pump.
-            foreach (var p in Loopbacks) if (p.Sink == sink) p.Sink = null;
-        }
-        private static readonly object InternalSingleton = ResolveSingleton();
-
-        public static bool StartHost()
-        {
-            // A non-empty Hosts list means hosting already started, so repeated calls (for example
-            // from StartLoopback) return true without creating sockets.
-            if (Hosts.Count > 0) return true;
-            if (!SteamClient.IsValid)
-            {
-                Plugin.Log.LogError("[SDR] SteamClient is not initialized; cannot host.");
-                return false;
-            }
-            try
-            {
-                // One listen socket per game port so that Photon's internal
-                // client.Connect("host:port") lands on a matching virtual socket.
-                foreach (int vp in new[] { 7777, 7778, 7779 })
+                string spec = addr.Substring(sdrScheme.Length).Trim();
+                int port = 7777;
+                int colon = spec.LastIndexOf(':');
+                if (colon > 0 && int.TryParse(spec.Substring(colon + 1), out int parsed))
                 {
-                    var listener = SteamNetworkingSockets.CreateRelaySocket<HostListener>(vp);
-                    listener.VirtualPort = vp;
-                    Hosts.Add(listener);
+                    port = parsed;
+                    spec = spec.Substring(0, colon);
                 }
-                HostSteamId = (ulong)SteamClient.SteamId;
-                if (Plugin.Verbose) Plugin.Log.LogInfo($"[SDR] host listening on relay ports {7777}/{7778}/{7779} (SteamId {HostSteamId})");
-                LanDiscovery.StartHostResponder(HostSteamId);
-                // A background thread, so the endless publish loop never keeps the process alive
-                // at exit.
-                var ztPub = new System.Threading.Thread(ZtPublishLoop) { IsBackground = true, Name = "RepoSteamTransport zt-publish" };
-                ztPub.Start();
-                // Plain-UDP mirror of every game port: one listener per port (same 7777/7778/7779).
-                // Runs beside the Steam SDR listeners; client connections land on whichever
-                // transport they use.
-                foreach (int gp in new[] { 7777, 7778, 7779 })
-                    StartUdpListener(gp);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                Plugin.Log.LogError($"[SDR] failed to create relay socket: {ex}");
-                return false;
-            }
-        }
+                // Stored so RetryConnect and loopback sends reuse the parsed port.
+                _phasePort = port;
 
-        static void StartUdpListener(int port)
-        {
-            try
-            {
-                // Binds the port on all local interfaces. If the port is taken, the failure is
-                // only logged; SDR hosting continues and StartHost still returns true.
-                var client = new System.Net.Sockets.UdpClient(port);
-                lock (Sync) UdpListeners.Add(client);
-                if (Plugin.Verbose) Plugin.Log.LogInfo($"[SDR] direct UDP listener on :{port} (LAN / local test mode)");
-            }
-            catch (Exception ex)
-            {
-                if (Plugin.Verbose) Plugin.Log.LogWarning($"[SDR] UDP listener on :{port} unavailable: {ex.Message}");
-            }
-        }
-
-        /// <summary>Ticks on a background thread: pushes the local ZeroTier address into the lobby
-        /// data under the "ztip" key whenever it differs from the published value.</summary>
-        static void ZtPublishLoop()
-        {
-            while (true)
-            {
-                try
+                // Only a dotted address is an IP: IPAddress.TryParse also takes plain numbers ("0" -> 0.0.0.0).
+                if (spec.Contains('.') && IPAddress.TryParse(spec, out var directIp))
                 {
-                    string zt = ModConfig.GetZeroTierIp();
-                    if (!string.IsNullOrEmpty(zt) && ModConfig.TryGetLobby(out var lobby) && lobby.Id.IsValid)
-                    {
-                        string cur = lobby.GetData("ztip");
-                        // Writes only when the lobby value differs. _publishedZtIp is updated only
-                        // when SetData reports success, so a failed write is retried on the next 3
-                        // s tick.
-                        if (cur != zt && lobby.SetData("ztip", zt)) { _publishedZtIp = zt; if (Plugin.Verbose) Plugin.Log.LogInfo("[ZT] published ZeroTier address to lobby: " + zt); }
-                    }
-                }
-                catch { /* lobby gone / matchmaking failure — retry next tick */ }
-                System.Threading.Thread.Sleep(3000);
-            }
-        }
-
-        /// <summary>
-        /// Runs on a background thread every ~2 ms and services the plain-UDP listeners,
-        /// independent of the Unity frame rate.
-        /// </summary>
-        public static void PumpUdpLoop()
-        {
-            while (true)
-            {
-                try { PumpUdp(); }
-                catch (Exception ex) { if (Plugin.Verbose) Plugin.Log.LogWarning($"[udp] background pump failed: {ex.Message}"); }
-                System.Threading.Thread.Sleep(2);
-            }
-        }
-
-        static void PumpUdp()
-        {
-            System.Net.Sockets.UdpClient[] snapshot;
-            // Iterate a copy taken under Sync, so StartUdpListener adding to the list cannot break
-            // enumeration.
-            lock (Sync) snapshot = UdpListeners.ToArray();
-            foreach (var udp in snapshot)
-            {
-                int gamePort = ((System.Net.IPEndPoint)udp.Client.LocalEndPoint).Port;
-                // Drains every waiting datagram on this socket before moving on. An exception
-                // abandons only this socket for the current pass, and the next 2 ms tick resumes
-                // it.
-                while (udp.Available > 0)
-                {
+                    // direct IP: plain UDP to the host address.
+                    _mode = Mode.Udp;
                     try
                     {
-                        var remote = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
-                        byte[] datagram = udp.Receive(ref remote);
-                        string zt = ResolveAdvertiseIp(remote.Address);
-                        string key = $"udp:{gamePort}:{remote}";
-                        UdpPeers[key] = remote;
-                        var endpoint = remote;
-                        VirtualServer.HandleClientDatagram(key, datagram, b => udp.Send(b, b.Length, endpoint), zt);
+                        _udp = new UdpClient(0);
+                        _udp.Connect(directIp, port);
                     }
-                    catch (Exception ex)
+                    catch (Exception e)
                     {
-                        if (Plugin.Verbose) Plugin.Log.LogError($"[SDR] udp pump: {ex.Message}");
-                        break;
+                        Listener.DebugReturn(DebugLevel.ERROR, $"SteamSdrSocket: UDP connect failed: {e}");
+                        return false;
                     }
+                    _udpThread = new Thread(UdpReceiveLoop) { IsBackground = true, Name = "SteamSdrSocket udp-recv" };
+                    _udpThread.Start();
+                    OnEstablished();
+                    return true;
                 }
-            }
-        }
 
-        /// <summary>IP for the ADVERTISE payload: the own IPv4 address from the interface whose
-        /// /24 matches the client's UDP source, otherwise the first local IPv4 address (null if none).
-        /// The local address list is cached for 10 seconds.</summary>
-        static string ResolveAdvertiseIp(System.Net.IPAddress remote)
-        {
-            // A client on this machine (loopback source) is sent back to the loopback address.
-            if (remote != null && System.Net.IPAddress.IsLoopback(remote)) return remote.ToString();
-            int now = System.Environment.TickCount;
-            // The list is rebuilt on first use and then at most every 10000 ms. For example,
-            // cached at tick 14000, it refreshes once TickCount passes 24000.
-            if (_localV4Cache == null || now - _localV4CacheTick > 10000)
-            {
-                var list = new System.Collections.Generic.List<System.Net.IPAddress>();
-                try
+                if (spec.Equals("loopback", StringComparison.OrdinalIgnoreCase))
                 {
-                    foreach (var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
-                    {
-                        // Only interfaces that are up count, and only their non-loopback IPv4
-                        // unicast addresses are kept.
-                        if (nic.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up) continue;
-                        foreach (var ua in nic.GetIPProperties().UnicastAddresses)
-                        {
-                            if (ua.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) continue;
-                            if (System.Net.IPAddress.Loopback.Equals(ua.Address)) continue;
-                            list.Add(ua.Address);
-                        }
-                    }
+                    _mode = Mode.Loopback;
+                    // Disconnect passes the same DeliverFromServer delegate to
+                    // UnregisterLoopbackSink.
+                    SdrFabric.StartLoopback(port, DeliverFromServer);
+                    OnEstablished();
+                    return true;
                 }
-                catch { }
-                _localV4Cache = list;
-                _localV4CacheTick = now;
-            }
-            if (remote != null && remote.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
-            {
-                byte[] rb = remote.GetAddressBytes();
-                if (rb.Length == 4)
-                    foreach (var ip in _localV4Cache)
+
+                // A zero or non-numeric id also ends at the unsupported-address error.
+                if (ulong.TryParse(spec, out ulong hostId) && hostId != 0)
+                {
+                    // Host is us: loopback instead of a self-connection.
+                    if (SteamClient.IsValid && hostId == SteamClient.SteamId.Value)
                     {
-                        byte[] lb = ip.GetAddressBytes();
-                        if (lb.Length == 4 && lb[0] == rb[0] && lb[1] == rb[1] && lb[2] == rb[2]) return ip.ToString();
+                        if (Plugin.Verbose) Plugin.Log.LogInfo("[SteamSdrSocket] target is our own SteamId -> loopback (host peer)");
+                        _mode = Mode.Loopback;
+                        SdrFabric.StartLoopback(port, DeliverFromServer);
+                        OnEstablished();
+                        return true;
                     }
-            }
-            // Returns null when no interface is up with a non-loopback IPv4 address.
-            return _localV4Cache.Count > 0 ? _localV4Cache[0].ToString() : null;
-        }
 
-        // Diagnostics counters.
-        static int _receivedBatches = 0;
-        static int _pumpErrorCount = 0;
-        static int _connDumpTick = 0;
-
-        /// <summary>
-        /// Call once per frame on the Unity main thread. Services the VirtualServer sessions,
-        /// feeds loopback datagrams, pumps all SDR listeners and client connections, then hands
-        /// queued datagrams to their callbacks.
-        /// </summary>
-        public static void Pump()
-        {
-            // Existing sessions are serviced before this frame's new datagrams are handed over.
-            VirtualServer.PumpSessions();
-            HostListener[] localHosts;
-            HostConnection[] localClients;
-            // Snapshots are used because callbacks raised during Receive can remove clients from
-            // the live list.
-            lock (Sync) { localHosts = Hosts.ToArray(); localClients = Clients.ToArray(); }
-
-            // Loopback (local test mode) inbound first — feeds the host VirtualServers.
-            LoopbackPipe[] localPipes;
-            lock (Sync) { localPipes = Loopbacks.ToArray(); }
-            foreach (var pipe in localPipes)
-            {
-                string srcKey = $"loopback:{pipe.Port}";
-                var sink = pipe.Sink;
-                while (pipe.ClientToServer.TryDequeue(out var datagram))
-                {
-                    // The queue is drained even without a sink, so datagrams sent after
-                    // UnregisterLoopbackSink are dropped rather than held.
-                    if (sink == null) continue;
-                    VirtualServer.HandleClientDatagram(srcKey, datagram, b => sink(b));
-                }
-            }
-
-            // --- per-socket receive ---
-            try
-            {
-                int total = 0;
-                // Facepunch's Receive(32, true) reads in batches of 32 until nothing is left.
-                // OnMessage only enqueues, so all handling happens below on this thread.
-                foreach (var listener in localHosts) total += listener.Receive(32, true);
-                foreach (var client in localClients) total += client.Receive(32, true);
-
-                // Cheap per-connection health dump while there are live connections.
-                if (Environment.TickCount - _connDumpTick > 2000 && ConnectionsAny())
-                {
-                    _connDumpTick = Environment.TickCount;
-                    foreach (var listener in localHosts)
-                    foreach (var kv in listener.Connections)
+                    // LAN direct hop: discover the host's real IP, else the configured ZeroTier
+                    // fallback IP. Both ride plain UDP. On miss, Steam P2P below.
+                    string discoveredIp = LanDiscovery.FindHost(hostId, 2500);
+                    if (!string.IsNullOrEmpty(discoveredIp) && IPAddress.TryParse(discoveredIp, out var lanIp))
                     {
+                        if (Plugin.Verbose) Plugin.Log.LogInfo($"[SteamSdrSocket] ladder 1/3: LAN host discovered at {discoveredIp} -> direct UDP (steamId {hostId})");
+                        _mode = Mode.Udp;
                         try
                         {
-                            if (Plugin.Verbose) Plugin.Log.LogInfo($"[SDR diag] :{listener.VirtualPort} handle={kv.Key}\n{kv.Value.DetailedStatus()}");
+                            _udp = new UdpClient(0);
+                            _udp.Connect(discoveredIp, port);
                         }
-                        catch (Exception ex)
+                        catch (Exception e)
                         {
-                            if (Plugin.Verbose) Plugin.Log.LogInfo($"[SDR diag] :{listener.VirtualPort} handle={kv.Key} status query failed: {ex.Message}");
+                            Listener.DebugReturn(DebugLevel.ERROR, $"SteamSdrSocket: UDP connect failed: {e}");
+                            return false;
                         }
+                        _udpThread = new Thread(UdpReceiveLoop) { IsBackground = true, Name = "SteamSdrSocket udp-recv" };
+                        _udpThread.Start();
+                        OnEstablished();
+                        return true;
                     }
-                }
 
-                if (total > 0)
-                {
-                    _receivedBatches++;
-                    if (_receivedBatches <= 8 && Plugin.Verbose) Plugin.Log.LogInfo($"[SDR] receive pump: {total} message(s) pushed to callbacks");
-                }
-            }
-            catch (Exception ex)
-            {
-                // Only the first three failures are logged. The rest of Pump still runs after a
-                // failed receive.
-                if (_pumpErrorCount < 3 && Plugin.Verbose)
-                    Plugin.Log.LogWarning($"[SDR] receive pump failed: {ex}\n{ex.StackTrace}");
-                _pumpErrorCount++;
-            }
-
-            // Re-snapshot: the pump above may have removed a dead client manager (OnDisconnected
-            // -> ClientDied).
-            lock (Sync) { localHosts = Hosts.ToArray(); localClients = Clients.ToArray(); }
-
-            // Server: reply on the very connection each datagram came from.
-            foreach (var listener in localHosts)
-            {
-                while (listener.Inbox.TryDequeue(out var item))
-                {
-                    // The reply lambda captures the sender's own connection, so responses return
-                    // on the link the datagram arrived on.
-                    var conn = item.Connection;
-                    VirtualServer.HandleClientDatagram(item.SourceKey, item.Data, b =>
+                    string zeroTierIp = ModConfig.GetZeroTierFallbackIp();
+                    if (!string.IsNullOrEmpty(zeroTierIp) && IPAddress.TryParse(zeroTierIp, out var ztIp))
                     {
-                        conn.SendMessage(b, SendType.NoNagle);
-                    });
+                        var probed = ProbeUdpEndpoint(ztIp, port);
+                        if (probed != null)
+                        {
+                            if (Plugin.Verbose) Plugin.Log.LogInfo($"[SteamSdrSocket] ladder 2/3: ZeroTier tunnel {zeroTierIp}:{port} reachable (probe ok) -> direct UDP");
+                            _mode = Mode.Udp;
+                            _udp = probed;
+                            _udpThread = new Thread(UdpReceiveLoop) { IsBackground = true, Name = "SteamSdrSocket udp-recv-zerotier" };
+                            _udpThread.Start();
+                            OnEstablished();
+                            return true;
+                        }
+                        if (Plugin.Verbose) Plugin.Log.LogInfo("[SteamSdrSocket] ladder 2/3: ZeroTier probe failed -> Steam relay");
+                    }
+
+                    if (Plugin.Verbose) Plugin.Log.LogInfo("[SteamSdrSocket] ladder 3/3: no LAN host, ZeroTier unreachable -> Steam relay");
+                    _mode = Mode.Client;
+                    _hostId = hostId;
+                    _clientMgr = SdrFabric.ConnectClient(hostId, port);
+                    if (_clientMgr == null)
+                    {
+                        Listener.DebugReturn(DebugLevel.ERROR, "SteamSdrSocket: failed to start SDR client connect");
+                        return false;
+                    }
+                    _clientMgr.Owner = this;
+                    _clientMgr.OnEstablished = OnEstablished;
+                    _clientMgr.OnClosed = OnRemoteClosed;
+                    _clientMgr.DataSink = DeliverFromServer;
+
+                    // Connect returns true while still Connecting. The manager's OnEstablished
+                    // callback moves State to Connected later, and RetryConnect handles the case
+                    // where it never does.
+                    State = PhotonSocketState.Connecting;
+                    return true;
                 }
             }
 
-            // Client: connection is already bound to the host; deliver in arrival order.
-            foreach (var client in localClients)
-            {
-                // With no sink the inbox is left untouched, so datagrams accumulate until a sink
-                // is assigned. The loopback path instead discards them.
-                var sink = client.DataSink;
-                if (sink == null) continue;
-                while (client.Inbox.TryDequeue(out var datagram)) sink(datagram);
-            }
-        }
-
-        public static HostConnection ConnectClient(ulong hostSteamId, int virtualPort)
-        {
-            if (!SteamClient.IsValid)
-            {
-                Plugin.Log.LogError("[SDR] SteamClient is not initialized; cannot connect.");
-                return null;
-            }
-            if (hostSteamId == 0)
-            {
-                Plugin.Log.LogError("[SDR] no host SteamId configured and no Steam lobby owner to resolve.");
-                return null;
-            }
-            try
-            {
-                // Raise the connect handshake and connection timeouts to 30 s.
-                SteamNetworkingUtils.ConnectionTimeout = 30000;
-                SteamNetworkingUtils.Timeout = 30000;
-                var mgr = SteamNetworkingSockets.ConnectRelay<HostConnection>(hostSteamId, virtualPort);
-                // Added under Sync so the next Pump snapshot includes it.
-                lock (Sync) Clients.Add(mgr);
-                // Connecting as a client overwrites HostSteamId with the remote host's id.
-                HostSteamId = hostSteamId;
-                if (Plugin.Verbose) Plugin.Log.LogInfo($"[SDR] connecting to host {hostSteamId} on virtual port {virtualPort} (timeout 30s)...");
-                return mgr;
-            }
-            catch (Exception ex)
-            {
-                Plugin.Log.LogError($"[SDR] failed to start relay connect: {ex}");
-                return null;
-            }
-        }
-
-        /// <summary>OnDisconnected path: drop a dead connection manager so the pump no longer
-        /// services it.</summary>
-        public static void ClientDied(HostConnection mgr)
-        {
-            // ClientDied runs from OnDisconnected, which fires inside Receive during Pump on the
-            // main thread. That is why Pump re-snapshots Clients afterwards.
-            Clients.Remove(mgr);
-        }
-
-        public static void DisconnectClient(HostConnection mgr)
-        {
-            if (mgr == null) return;
-            mgr.Owner = null; // detached: its close starts no retry and reports nothing to the socket
-            // The manager is removed before Close. An OnDisconnected raised by the close then
-            // finds nothing to remove, and List.Remove is a no-op on a missing item.
-            Clients.Remove(mgr);
-            try
-            {
-                // Closes without lingering, using reason code 0 and the given debug text.
-                mgr.Close(false, 0, "Closing Connection");
-            }
-            catch (Exception ex) { if (Plugin.Verbose) Plugin.Log.LogWarning($"[SDR] client close failed: {ex}"); }
-        }
-
-        /// <summary>True when at least one SDR host listener has a tracked connection.</summary>
-        static bool ConnectionsAny()
-        {
-            lock (Sync) {
-                foreach (var h in Hosts) if (h.Connections.Count > 0) return true;
-            }
+            Listener.DebugReturn(DebugLevel.ERROR, "SteamSdrSocket: unsupported address '" + addr + "' (expected sdr://loopback or sdr://<steamid64>)");
             return false;
         }
 
-        private static object ResolveSingleton()
+        /// <summary>
+        /// Probes a UDP target with an ENet ping (short receive timeout, port-0 socket).
+        /// Returns the connected client if the target answered, else null.
+        /// </summary>
+        private static UdpClient ProbeUdpEndpoint(IPAddress addr, int port)
+        {
+            UdpClient c = null;
+            try
+            {
+                c = new UdpClient(0);
+                c.Connect(addr, port);
+                // The probe client is kept for traffic with this 1500 ms timeout still set. An
+                // idle UdpReceiveLoop therefore gets a timed-out SocketException every 1.5 s,
+                // which it logs when verbose and loops past.
+                c.Client.ReceiveTimeout = 1500;
+                // The mask keeps the tick value non-negative after TickCount wraps.
+                byte[] ping = EnetCodec.BuildDatagram(0, Environment.TickCount & int.MaxValue,
+                    28036591, new System.Collections.Generic.List<byte[]> { EnetCodec.BuildPing() });
+                c.Send(ping, ping.Length);
+                var ep = new IPEndPoint(IPAddress.Any, 0);
+                // Any reply within the timeout counts as reachable; its content is not checked.
+                byte[] reply = c.Receive(ref ep);
+                if (Plugin.Verbose) Plugin.Log.LogInfo($"[SteamSdrSocket] probe {addr}:{port} answered ({reply.Length}B) — tunnel reachable");
+                return c;
+            }
+            catch (Exception e)
+            {
+                if (Plugin.Verbose) Plugin.Log.LogInfo($"[SteamSdrSocket] probe {addr}:{port} failed: {e.Message}");
+                try { c?.Close(); } catch { }
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Called when the host hasn't confirmed the SDR connection.
+        /// Returns true to keep retrying, false if retries are exhausted.
+        /// </summary>
+        public bool RetryConnect()
+        {
+            // Retries apply only to a relay connection that is still Connecting.
+            if (_mode != Mode.Client) return false;
+            lock (_stateLock)
+            {
+                if (State != PhotonSocketState.Connecting) return false;
+            }
+
+            // The first two calls that reach here retry through Steam; the third switches to the
+            // ZeroTier fallback or gives up. On that call _retries is 3, so the log reports 2
+            // attempts.
+            if (++_retries > 2)
+            {
+                // P2P relay exhausted: fall back to the ZeroTier IP as a direct UDP path.
+                string zeroTierIp = ModConfig.GetZeroTierIp() != null
+                    ? ModConfig.GetZeroTierFallbackIp() : null;
+                if (!string.IsNullOrEmpty(zeroTierIp) && IPAddress.TryParse(zeroTierIp, out var ztIp))
+                {
+                    if (Plugin.Verbose) Plugin.Log.LogWarning($"[SteamSdrSocket] Steam P2P failed after {_retries - 1} attempt(s) -> ZeroTier fallback {zeroTierIp}:{_phasePort}");
+                    // The old manager is detached and closed before the switch. _clientMgr is cleared
+                    // only once the UDP client is connected, and a failed connect leaves Mode.None.
+                    SdrFabric.DisconnectClient(_clientMgr);
+                    _mode = Mode.Udp;
+                    try
+                    {
+                        _udp = new UdpClient(0);
+                        _udp.Connect(zeroTierIp, _phasePort);
+                    }
+                    catch (Exception e)
+                    {
+                        Listener.DebugReturn(DebugLevel.ERROR, $"SteamSdrSocket: ZeroTier UDP connect failed: {e}");
+                        _mode = Mode.None;
+                        return false;
+                    }
+                    _clientMgr = null;
+                    _udpThread = new Thread(UdpReceiveLoop) { IsBackground = true, Name = "SteamSdrSocket udp-recv-zerotier" };
+                    _udpThread.Start();
+                    OnEstablished();
+                    return true;
+                }
+                Plugin.Log.LogError($"[SteamSdrSocket] Steam P2P connect failed after {_retries - 1} attempt(s), no ZeroTier fallback available");
+                return false;
+            }
+
+            // This blocks the calling thread for 1.2 s before each relay attempt.
+            Thread.Sleep(1200);
+            // The failed manager is detached and closed, so it can no longer establish or close this socket.
+            SdrFabric.DisconnectClient(_clientMgr);
+            var mgr = SdrFabric.ConnectClient(_hostId, _phasePort);
+            if (mgr == null) return false;
+            _clientMgr = mgr;
+            mgr.Owner = this;
+            mgr.OnEstablished = OnEstablished;
+            mgr.OnClosed = OnRemoteClosed;
+            mgr.DataSink = DeliverFromServer;
+            if (Plugin.Verbose) Plugin.Log.LogWarning($"[SteamSdrSocket] Steam P2P retry #{_retries} -> sdr://{_hostId}:{_phasePort}");
+            return true;
+        }
+
+        /// <summary>Transport is up. Start Photon's lifecycle.</summary>
+        private void OnEstablished()
+        {
+            // State must be Connected before the pump starts, because PumpLoop exits as soon as
+            // State is anything else.
+            lock (_stateLock) State = PhotonSocketState.Connected;
+            if (Plugin.Verbose) Plugin.Log.LogInfo("[SteamSdrSocket] transport established -> Photon peer Connected");
+            peerBase.OnConnect();
+
+            _pumpThread = new Thread(PumpLoop) { IsBackground = true, Name = "SteamSdrSocket pump" };
+            _pumpThread.Start();
+        }
+
+        /// <summary>
+        /// Dedicated pump: drains the queued datagrams and feeds Photon while connected.
+        /// </summary>
+        private void PumpLoop()
+        {
+            // Datagrams still queued when the state changes stay in _inbound and are not
+            // delivered.
+            while (State == PhotonSocketState.Connected)
+            {
+                if (_inbound.TryDequeue(out var dgram))
+                {
+                    try { base.HandleReceivedDatagram(dgram, dgram.Length, false); }
+                    catch (Exception e) { Plugin.Log.LogError($"[SteamSdrSocket] pump delivery failed: {e}"); }
+                }
+                else
+                {
+                    // The short sleep keeps an idle pump from spinning a core, at the cost of up
+                    // to about 2 ms of added latency.
+                    Thread.Sleep(2);
+                }
+            }
+        }
+
+        /// <summary>Direct-UDP mode: plain UDP straight into the inbound queue.</summary>
+        private void UdpReceiveLoop()
+        {
+            // An interrupted or disposed socket ends the loop. Any other error is logged, and the
+            // next Receive is tried.
+            while (_mode == Mode.Udp && State != PhotonSocketState.Disconnected)
+            {
+                try
+                {
+                    var remote = new IPEndPoint(IPAddress.Any, 0);
+                    byte[] dgram = _udp.Receive(ref remote);
+                    DeliverFromServer(dgram);
+                }
+                catch (SocketException se)
+                {
+                    if (se.SocketErrorCode == SocketError.Interrupted) break;
+                    if (Plugin.Verbose) Plugin.Log.LogWarning($"[SteamSdrSocket] udp recv: {se.Message}");
+                }
+                catch (ObjectDisposedException) { break; }
+                catch (Exception e) { Plugin.Log.LogError($"[SteamSdrSocket] udp recv loop: {e}"); }
+            }
+        }
+
+        private void OnRemoteClosed()
+        {
+            Listener.DebugReturn(DebugLevel.WARNING, "SteamSdrSocket: SDR connection closed by remote");
+            this.HandleException(StatusCode.DisconnectByServerLogic);
+        }
+
+        public override bool Disconnect()
+        {
+            if (Plugin.Verbose) Plugin.Log.LogInfo("[SteamSdrSocket] Disconnect()");
+            // Leaving Connected first ends PumpLoop. Closing the UDP client below unblocks
+            // Receive, so UdpReceiveLoop leaves through its dispose or interrupt path.
+            lock (_stateLock) State = PhotonSocketState.Disconnecting;
+            try
+            {
+                if (_mode == Mode.Client)
+                {
+                    if (_clientMgr != null) _clientMgr.Owner = null;
+                    SdrFabric.DisconnectClient(_clientMgr);
+                }
+                if (_mode == Mode.Loopback)
+                    SdrFabric.UnregisterLoopbackSink(DeliverFromServer);
+                if (_mode == Mode.Udp)
+                {
+                    try { _udp?.Close(); } catch { }
+                    _udp = null;
+                }
+                _clientMgr = null;
+            }
+            catch (Exception e)
+            {
+                if (Plugin.Verbose) Plugin.Log.LogWarning($"[SteamSdrSocket] exception during disconnect: {e}");
+            }
+            // Mode and state are reset even if teardown threw.
+            _mode = Mode.None;
+            lock (_stateLock) State = PhotonSocketState.Disconnected;
+            return true;
+        }
+
+        public override PhotonSocketError Send(byte[] data, int length)
         {
             try
             {
-                var prop = typeof(Steamworks.SteamNetworkingSockets).GetProperty("Internal",
-                    System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-                return prop?.GetValue(null);
+                switch (_mode)
+                {
+                    case Mode.Loopback:
+                        // Direct private connection to the host's fabric. No Steam call here.
+                        SdrFabric.LoopbackSend(_phasePort, CopyOf(data, length));
+                        return PhotonSocketError.Success;
+                    case Mode.Client:
+                        var mgr = _clientMgr;
+                        if (mgr == null || !mgr.Connected)
+                        {
+                            // Relay skips and UDP send failures share this cap of 8. The counter
+                            // advances even when verbose logging is off.
+                            if (_skipsLogged < 8)
+                            {
+                                _skipsLogged++;
+                                if (Plugin.Verbose) Plugin.Log.LogWarning($"[SteamSdrSocket] Send skipped: no live SDR connection (mgr={mgr != null}, connected={mgr?.Connected})");
+                            }
+                            // While the relay is still Connecting, outgoing datagrams are dropped,
+                            // not queued.
+                            return PhotonSocketError.Skipped;
+                        }
+                        byte[] owned = CopyOf(data, length);
+                        Result r = mgr.Connection.SendMessage(owned, SendType.NoNagle, 0);
+                        if (_sendsLogged < 8)
+                        {
+                            _sendsLogged++;
+                            if (Plugin.Verbose) Plugin.Log.LogInfo($"[SteamSdrSocket] Send #{_sendsLogged}: {length}B -> host, result={r}, connState={mgr.Connected}");
+                        }
+                        if (r != Result.OK)
+                        {
+                            if (Plugin.Verbose) Plugin.Log.LogWarning($"[SteamSdrSocket] SendMessage result: {r}");
+                            return PhotonSocketError.Skipped;
+                        }
+                        return PhotonSocketError.Success;
+                    case Mode.Udp:
+                        // UDP sends straight from Photon's buffer, since UdpClient.Send completes
+                        // before returning.
+                        try { _udp.Send(data, length); }
+                        catch (Exception e)
+                        {
+                            if (_skipsLogged < 8) { _skipsLogged++; if (Plugin.Verbose) Plugin.Log.LogWarning($"[SteamSdrSocket] UDP send failed: {e.Message}"); }
+                            return PhotonSocketError.Skipped;
+                        }
+                        return PhotonSocketError.Success;
+                    default:
+                        return PhotonSocketError.Skipped;
+                }
             }
-            catch { return null; }
+            catch (Exception e)
+            {
+                Plugin.Log.LogError($"[SteamSdrSocket] Send failed: {e}");
+                SocketErrorCode = 10054;
+                return PhotonSocketError.Exception;
+            }
         }
+
+        // Data is delivered via callback; we never poll. The pump thread does the delivering.
+        public override PhotonSocketError Receive(out byte[] data)
+        {
+            data = null;
+            return PhotonSocketError.NoData;
+        }
+
+        /// <summary>Called by the fabric or the UDP receive loop when a datagram arrives.</summary>
+        public void DeliverFromServer(byte[] datagram)
+        {
+            // Called from the UDP thread and from the fabric, so the queue must accept concurrent
+            // producers. The array is stored as-is, so the caller must not reuse it.
+            _inbound.Enqueue(datagram);
+        }
+
+        private static byte[] CopyOf(byte[] src, int length)
+        {
+            var copy = new byte[length];
+            Buffer.BlockCopy(src, 0, copy, 0, length);
+            return copy;
+        }
+
     }
 }
