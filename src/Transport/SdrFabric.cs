@@ -393,11 +393,11 @@ namespace RepoSteamTransport.Transport
                     {
                         var remote = new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0);
                         byte[] datagram = udp.Receive(ref remote);
-                        string zt = ResolveAdvertiseIp(remote.Address);
+                        string advertiseIp = ResolveAdvertiseIp(remote.Address);
                         string key = $"udp:{gamePort}:{remote}";
                         UdpPeers[key] = remote;
                         var endpoint = remote;
-                        VirtualServer.HandleClientDatagram(key, datagram, b => udp.Send(b, b.Length, endpoint), zt);
+                        VirtualServer.HandleClientDatagram(key, datagram, b => udp.Send(b, b.Length, endpoint), advertiseIp);
                     }
                     catch (Exception ex)
                     {

@@ -128,7 +128,7 @@ namespace RepoSteamTransport.Transport
         public static void HandleClientDatagram(string sourceKey, byte[] datagram,
             Action<byte[]> sendToClient, string advertiseAddress = null)
         {
-            if (!EnetCodec.TryParseDatagram(datagram, out _, out int srcPeerId, out int challenge,
+            if (!EnetCodec.TryParseDatagram(datagram, out _, out int sentTime, out int challenge,
                     out List<EnetCodec.IncomingCommand> cmds))
             {
                 if (Plugin.Verbose)
@@ -195,7 +195,7 @@ namespace RepoSteamTransport.Transport
             foreach (var cmd in cmds)
             {
                 // Jedes flagged Kommando ACKen - auch Ping/Disconnect.
-                if (EnetCodec.IsFlaggedReliable(cmd.Flags)) acks.Add(EnetCodec.BuildAck(cmd, srcPeerId));
+                if (EnetCodec.IsFlaggedReliable(cmd.Flags)) acks.Add(EnetCodec.BuildAck(cmd, sentTime));
 
                 switch (cmd.Type)
                 {
@@ -956,17 +956,17 @@ namespace RepoSteamTransport.Transport
                     var p = new ParameterDictionary();
                     p.Add(PkData, vKeyObj);
                     var evBody = BuildEventBody(evCode, p);
-                    var me = new byte[evBody.Length + 6];
-                    Buffer.BlockCopy(evBody, 0, me, 0, evBody.Length);
+                    var withSender = new byte[evBody.Length + 6];
+                    Buffer.BlockCopy(evBody, 0, withSender, 0, evBody.Length);
                     int o = evBody.Length;
-                    me[o] = 254; me[o + 1] = 105;
-                    me[o + 2] = (byte)(senderActorNr >> 24);
-                    me[o + 3] = (byte)(senderActorNr >> 16);
-                    me[o + 4] = (byte)(senderActorNr >> 8);
-                    me[o + 5] = (byte)senderActorNr;
-                    int oldLen = (me[1] << 8) | me[2];
+                    withSender[o] = 254; withSender[o + 1] = 105;
+                    withSender[o + 2] = (byte)(senderActorNr >> 24);
+                    withSender[o + 3] = (byte)(senderActorNr >> 16);
+                    withSender[o + 4] = (byte)(senderActorNr >> 8);
+                    withSender[o + 5] = (byte)senderActorNr;
+                    int oldLen = (withSender[1] << 8) | withSender[2];
                     int newLen = oldLen + 1;
-                    me[1] = (byte)(newLen >> 8); me[2] = (byte)(newLen & 0xFF);
+                    withSender[1] = (byte)(newLen >> 8); withSender[2] = (byte)(newLen & 0xFF);
                     if (evCode == 202)
                     { if (Plugin.Verbose && Plugin.Verbose) Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] -> Ev 202 (voice info) from {senderActorNr}: canonical forward (245 key)"); }
                     else
@@ -980,10 +980,10 @@ namespace RepoSteamTransport.Transport
                         lock (Lock)
                         {
                             foreach (var tgt in room.Actors.FindAll(x => Array.IndexOf(targets, x.ActorNr) >= 0))
-                                if (tgt.Session != null && tgt.Session != session) SendEventRaw(tgt.Session, me);
+                                if (tgt.Session != null && tgt.Session != session) SendEventRaw(tgt.Session, withSender);
                         }
                     }
-                    else BroadcastEventRaw(session, me);
+                    else BroadcastEventRaw(session, withSender);
                     return;
                 }
                 RelayEventRaw(room, session, evCode, senderActorNr, cache, rawBody, targets, receiver);
@@ -995,21 +995,21 @@ namespace RepoSteamTransport.Transport
         {
             int oldLen = (rawBody.Length >= 3) ? ((rawBody[1] << 8) | rawBody[2]) : 0;
             int newLen = oldLen + 1;
-            var me = new byte[rawBody.Length + 6];
-            me[0] = evCode;
-            me[1] = (byte)(newLen >> 8); me[2] = (byte)(newLen & 0xFF);
-            Buffer.BlockCopy(rawBody, 3, me, 3, rawBody.Length - 3);
+            var withSender = new byte[rawBody.Length + 6];
+            withSender[0] = evCode;
+            withSender[1] = (byte)(newLen >> 8); withSender[2] = (byte)(newLen & 0xFF);
+            Buffer.BlockCopy(rawBody, 3, withSender, 3, rawBody.Length - 3);
             int o = rawBody.Length;
-            me[o] = 254; me[o + 1] = 105;
-            me[o + 2] = (byte)(sender >> 24);
-            me[o + 3] = (byte)(sender >> 16);
-            me[o + 4] = (byte)(sender >> 8);
-            me[o + 5] = (byte)sender;
+            withSender[o] = 254; withSender[o + 1] = 105;
+            withSender[o + 2] = (byte)(sender >> 24);
+            withSender[o + 3] = (byte)(sender >> 16);
+            withSender[o + 4] = (byte)(sender >> 8);
+            withSender[o + 5] = (byte)sender;
 
             // Cache actions 4/5 are room-level. targets select the destination
             // actors for ordinary events but are not a cache discriminator.
             if (cache == 4 || cache == 5)
-                lock (Lock) { room.Cache.Add(new CachedEvent { EvCode = evCode, Sender = sender, RawBody = me }); }
+                lock (Lock) { room.Cache.Add(new CachedEvent { EvCode = evCode, Sender = sender, RawBody = withSender }); }
 
             if (targets != null)
             {
@@ -1017,10 +1017,10 @@ namespace RepoSteamTransport.Transport
                 lock (Lock)
                 {
                     foreach (var tgt in room.Actors.FindAll(x => Array.IndexOf(targets, x.ActorNr) >= 0))
-                        if (tgt.Session != null && tgt.Session != session) SendEventRaw(tgt.Session, me);
+                        if (tgt.Session != null && tgt.Session != session) SendEventRaw(tgt.Session, withSender);
                 }
             }
-            else BroadcastEventRaw(session, me);
+            else BroadcastEventRaw(session, withSender);
 
             if (evCode == 203)
             {
