@@ -55,7 +55,7 @@ namespace RepoSteamTransport.Transport
             int off = DatagramHeaderSize;
             for (int i = 0; i < cmdCount; i++)
             {
-                if (off + 12 > datagram.Length) return false;
+                if (off + HeaderSize > datagram.Length) return false;
                 var cmd = new IncomingCommand
                 {
                     Type = datagram[off],
@@ -64,18 +64,18 @@ namespace RepoSteamTransport.Transport
                     Size = ReadIntBE(datagram, off + 4),
                     ReliableSeq = ReadIntBE(datagram, off + 8),
                 };
-                if (cmd.Size < 12 || cmd.Size > datagram.Length - off) return false;
+                if (cmd.Size < HeaderSize || cmd.Size > datagram.Length - off) return false;
                 cmd.Raw = new byte[cmd.Size];
                 int extra = 0;
                 if (cmd.Type == CT_SENDUNRELIABLE || cmd.Type == CT_SENDUNSEQUENCED)
                 {
                     extra = 4;
                     if (cmd.Size < 16) return false;
-                    cmd.UnreliableSeq = ReadIntBE(datagram, off + 12);
+                    cmd.UnreliableSeq = ReadIntBE(datagram, off + HeaderSize);
                 }
                 Array.Copy(datagram, off, cmd.Raw, 0, cmd.Size);
-                int payOff = off + 12 + extra;
-                int payLen = cmd.Size - 12 - extra;
+                int payOff = off + HeaderSize + extra;
+                int payLen = cmd.Size - HeaderSize - extra;
                 if (payLen > 0)
                 {
                     cmd.Payload = new byte[payLen];
@@ -124,14 +124,14 @@ namespace RepoSteamTransport.Transport
         /// <summary>Reliable command carrying `payload` (the Photon event wrapper) on `channelId` with ENet sequence `seq`.</summary>
         public static byte[] BuildReliablePayload(byte channelId, int seq, byte[] payload)
         {
-            var cmd = new byte[12 + (payload?.Length ?? 0)];
+            var cmd = new byte[HeaderSize + (payload?.Length ?? 0)];
             cmd[0] = CT_SENDRELIABLE;
             cmd[1] = channelId;
             cmd[2] = (byte)(1 << 0); // ENetProtocolFlags.CommandFlagAcknowledge (always ack).
             cmd[3] = 4;
             WriteIntBE(cmd, 4, cmd.Length);
             WriteIntBE(cmd, 8, seq);
-            if (payload != null && payload.Length > 0) Buffer.BlockCopy(payload, 0, cmd, 12, payload.Length);
+            if (payload != null && payload.Length > 0) Buffer.BlockCopy(payload, 0, cmd, HeaderSize, payload.Length);
             return cmd;
         }
 
@@ -147,24 +147,24 @@ namespace RepoSteamTransport.Transport
 
         public static byte[] BuildDisconnect()
         {
-            var d = new byte[12];
+            var d = new byte[HeaderSize];
             d[0] = CT_DISCONNECT;
             d[1] = 0;
             d[2] = 0;
             d[3] = 4;
-            WriteIntBE(d, 4, 12);
+            WriteIntBE(d, 4, HeaderSize);
             WriteIntBE(d, 8, 0);
             return d;
         }
 
         public static byte[] BuildPing()
         {
-            var p = new byte[12];
+            var p = new byte[HeaderSize];
             p[0] = CT_PING;
             p[1] = 0;
             p[2] = 0;
             p[3] = 4;
-            WriteIntBE(p, 4, 12);
+            WriteIntBE(p, 4, HeaderSize);
             WriteIntBE(p, 8, 0);
             return p;
         }

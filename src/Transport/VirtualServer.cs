@@ -299,7 +299,7 @@ namespace RepoSteamTransport.Transport
                             if (frag.Numbers.Count < fragCount) break;
                             session.Fragments.Remove(fragStart);
                             whole = new EnetCodec.IncomingCommand { Type = EnetCodec.CT_SENDRELIABLE, Channel = cmd.Channel,
-                                Flags = cmd.Flags, Size = 12 + frag.Data.Length, ReliableSeq = fragStart, Payload = frag.Data };
+                                Flags = cmd.Flags, Size = EnetCodec.HeaderSize + frag.Data.Length, ReliableSeq = fragStart, Payload = frag.Data };
                         }
                         if (Plugin.Verbose) Plugin.Log.LogInfo($"[vserver:{sourceKey}] reassembled {fragCount} fragment(s) of seq={fragStart} ({whole.Payload.Length}B)");
                         HandlePayload(session, whole, payloads);
@@ -917,10 +917,10 @@ namespace RepoSteamTransport.Transport
                                              byte[] rawBody, List<byte[]> payloads, bool encrypted)
         {
             // Parameter koennen als boxed byte oder int ankommen - daher Convert.
-            req.Parameters.TryGetValue(244, out var evObj);
+            req.Parameters.TryGetValue(PkEvCode, out var evObj);
             byte evCode = evObj is byte eb ? eb : Convert.ToByte(evObj ?? (byte)0);
-            int cache = req.Parameters.TryGetValue(247, out var cv) ? Convert.ToInt32(cv) : 0;
-            int receiver = req.Parameters.TryGetValue(246, out var rv) ? Convert.ToInt32(rv ?? 0) : 0;
+            int cache = req.Parameters.TryGetValue(PkCache, out var cv) ? Convert.ToInt32(cv) : 0;
+            int receiver = req.Parameters.TryGetValue(PkReceiverGroup, out var rv) ? Convert.ToInt32(rv ?? 0) : 0;
             int[] targets = req.Parameters.TryGetValue(PkActors, out var tv) ? tv as int[] : null;
 
             var room = session.Room;
@@ -959,7 +959,7 @@ namespace RepoSteamTransport.Transport
                     var withSender = new byte[evBody.Length + 6];
                     Buffer.BlockCopy(evBody, 0, withSender, 0, evBody.Length);
                     int o = evBody.Length;
-                    withSender[o] = 254; withSender[o + 1] = 105;
+                    withSender[o] = PkActorNr; withSender[o + 1] = 105;
                     withSender[o + 2] = (byte)(senderActorNr >> 24);
                     withSender[o + 3] = (byte)(senderActorNr >> 16);
                     withSender[o + 4] = (byte)(senderActorNr >> 8);
@@ -1000,7 +1000,7 @@ namespace RepoSteamTransport.Transport
             withSender[1] = (byte)(newLen >> 8); withSender[2] = (byte)(newLen & 0xFF);
             Buffer.BlockCopy(rawBody, 3, withSender, 3, rawBody.Length - 3);
             int o = rawBody.Length;
-            withSender[o] = 254; withSender[o + 1] = 105;
+            withSender[o] = PkActorNr; withSender[o + 1] = 105;
             withSender[o + 2] = (byte)(sender >> 24);
             withSender[o + 3] = (byte)(sender >> 16);
             withSender[o + 4] = (byte)(sender >> 8);
@@ -1008,7 +1008,7 @@ namespace RepoSteamTransport.Transport
 
             // Cache actions 4/5 are room-level. targets select the destination
             // actors for ordinary events but are not a cache discriminator.
-            if (cache == 4 || cache == 5)
+            if (cache == CacheAddedToRoomCache || cache == CacheAddedToRoomCacheGlobal)
                 lock (Lock) { room.Cache.Add(new CachedEvent { EvCode = evCode, Sender = sender, RawBody = withSender }); }
 
             if (targets != null)
