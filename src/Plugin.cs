@@ -234,7 +234,7 @@ namespace RepoSteamTransport
                     || msg.Contains("FollowLeader") || msg.Contains("voice room") || msg.Contains("Recorder"))
                 {
                     var tag = msg.Length > 220 ? msg.Substring(0, 220) : msg;
-                    if (type == LogType.Error || type == LogType.Exception) { if (Verbose) Log?.LogWarning("[pv] " + tag); } else if (Verbose) Log?.LogInfo("[pv] " + tag);
+                    if (type == LogType.Error || type == LogType.Exception) Log?.LogWarning("[pv] " + tag); else Log?.LogInfo("[pv] " + tag);
                 }
             };
 

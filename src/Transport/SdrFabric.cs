@@ -75,8 +75,7 @@ namespace RepoSteamTransport.Transport
         {
             try
             {
-                var inst = InternalSingleton;
-                return inst?.GetType().GetMethod("SetConnectionPollGroup",
+                return InternalSingleton?.GetType().GetMethod("SetConnectionPollGroup",
                     System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
             }
             catch { return null; }
@@ -85,8 +84,7 @@ namespace RepoSteamTransport.Transport
         {
             try
             {
-                var inst = InternalSingleton;
-                return inst?.GetType().GetMethod("GetConnectionInfo",
+                return InternalSingleton?.GetType().GetMethod("GetConnectionInfo",
                     System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
             }
             catch { return null; }
@@ -302,7 +300,7 @@ namespace RepoSteamTransport.Transport
                     Hosts.Add(listener);
                 }
                 HostSteamId = (ulong)SteamClient.SteamId;
-                if (Plugin.Verbose) Plugin.Log.LogInfo($"[SDR] host listening on relay ports {7777}/{7778}/{7779} (SteamId {HostSteamId})");
+                if (Plugin.Verbose) Plugin.Log.LogInfo($"[SDR] host listening on relay ports 7777/7778/7779 (SteamId {HostSteamId})");
                 LanDiscovery.StartHostResponder(HostSteamId);
                 // A background thread, so the endless publish loop never keeps the process alive
                 // at exit.
@@ -396,8 +394,7 @@ namespace RepoSteamTransport.Transport
                         string advertiseIp = ResolveAdvertiseIp(remote.Address);
                         string key = $"udp:{gamePort}:{remote}";
                         UdpPeers[key] = remote;
-                        var endpoint = remote;
-                        VirtualServer.HandleClientDatagram(key, datagram, b => udp.Send(b, b.Length, endpoint), advertiseIp);
+                        VirtualServer.HandleClientDatagram(key, datagram, b => udp.Send(b, b.Length, remote), advertiseIp);
                     }
                     catch (Exception ex)
                     {

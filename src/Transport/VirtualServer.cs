@@ -116,7 +116,7 @@ namespace RepoSteamTransport.Transport
         public static void Configure(SerializationProtocol protocol)
         {
             _serializer = protocol == SerializationProtocol.GpBinaryV18
-                ? (IProtocol)new Protocol18() : new Protocol16();
+                ? new Protocol18() : new Protocol16();
             if (Plugin.Verbose)
                 Plugin.Log.LogInfo(
                     $"[vserver] serializer = {protocol} ({_serializer.GetType().Name})");
@@ -798,8 +798,8 @@ namespace RepoSteamTransport.Transport
                     room.Actors.Add(actor);
                     session.Room = room;
                     session.Actor = actor;
-                    if (actor.ActorNr == 1 || !room.GameProps.ContainsKey((byte)RpMasterClientId))
-                        room.GameProps[(byte)RpMasterClientId] = actor.ActorNr;
+                    if (actor.ActorNr == 1 || !room.GameProps.ContainsKey(RpMasterClientId))
+                        room.GameProps[RpMasterClientId] = actor.ActorNr;
                 }
                 else
                 {
@@ -968,12 +968,12 @@ namespace RepoSteamTransport.Transport
                     int newLen = oldLen + 1;
                     withSender[1] = (byte)(newLen >> 8); withSender[2] = (byte)(newLen & 0xFF);
                     if (evCode == 202)
-                    { if (Plugin.Verbose && Plugin.Verbose) Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] -> Ev 202 (voice info) from {senderActorNr}: canonical forward (245 key)"); }
+                    { if (Plugin.Verbose) Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] -> Ev 202 (voice info) from {senderActorNr}: canonical forward (245 key)"); }
                     else
                     {
                         session.VoiceFramesSent++;
                         int vf = session.VoiceFramesSent;
-                        if (vf == 1 || vf % 500 == 0) { if (Plugin.Verbose && Plugin.Verbose) Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] -> Ev 203 (voice) from {senderActorNr}: {vf} frames so far"); }
+                        if (vf == 1 || vf % 500 == 0) { if (Plugin.Verbose) Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] -> Ev 203 (voice) from {senderActorNr}: {vf} frames so far"); }
                     }
                     if (targets != null)
                     {
@@ -1026,10 +1026,10 @@ namespace RepoSteamTransport.Transport
             {
                 session.VoiceFramesSent++;
                 int vf = session.VoiceFramesSent;
-                if ((vf == 1 || vf % 500 == 0) && (Plugin.Verbose && Plugin.Verbose)) Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] -> Ev 203 (voice) from {sender}: {vf} frames so far");
+                if ((vf == 1 || vf % 500 == 0) && Plugin.Verbose) Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] -> Ev 203 (voice) from {sender}: {vf} frames so far");
                 return;
             }
-            if (Plugin.Verbose && Plugin.Verbose)
+            if (Plugin.Verbose)
                 Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] -> Ev {evCode} (raw forward) from {sender} receiver={receiver} targets={(targets == null ? "-" : string.Join(",", targets))} cache={cache} to others");
           }
 
@@ -1241,7 +1241,7 @@ namespace RepoSteamTransport.Transport
             int next = actorNumbers.Length != 0 ? actorNumbers[0] : 0;
             int master = (int)room.GameProps[RpMasterClientId];
             if (master == actor.ActorNr && next > 0)
-                room.GameProps[(byte)RpMasterClientId] = next;
+                room.GameProps[RpMasterClientId] = next;
         }
 
         /// <summary>Sends a message into a live connection from outside the pump
