@@ -7,15 +7,15 @@ using ExitGames.Client.Photon;
 namespace RepoSteamTransport.Transport
 {
     /// <summary>
-    /// In-process Photon-kompatibler Server.
+    /// In-process Photon-compatible server.
     ///
-    /// REPO-Client ──ENet──> [VirtualServer] ──interne Message-Weiterleitung──> Clients
-    ///   (Photon-Protokoll)                   (Raumverwaltung, Events, Properties)
+    /// REPO client ──ENet──> [VirtualServer] ──internal message forwarding──> clients
+    ///   (Photon protocol)                    (room management, events, properties)
     ///
-    /// Session-Identitaet: der ENet-CONNECT liefert einen Challenge-Wert pro Verbindung. Ein neuer
-    /// Challenge auf derselben Transport-Adresse = neue Verbindung (Sitzungsstand wird verworfen).
+    /// Session identity: the ENet CONNECT carries one challenge value per connection. A new
+    /// challenge on the same transport address = a new connection (the session state is discarded).
     ///
-    /// Ping-Pakete werden hier direkt beantwortet und nicht weiter ausgewertet.
+    /// Ping packets are answered here directly and not evaluated further.
     /// </summary>
     public static class VirtualServer
     {
@@ -52,8 +52,8 @@ namespace RepoSteamTransport.Transport
         private const byte PkActorProperties = 249;
         private const byte PkGameProperties = 248;
 
-        /// <summary>RaiseEvent-Cacheoption: 4/5 legen das Event in den Raum-Cache, damit spaet
-        /// joinende Clients es nachgeliefert bekommen.</summary>
+        /// <summary>RaiseEvent cache option: 4/5 put the event into the room cache, so that clients
+        /// joining later get it delivered.</summary>
         private const byte PkCache = 247;
         private const byte PkReceiverGroup = 246;
         private const byte PkData = 245;
@@ -65,29 +65,29 @@ namespace RepoSteamTransport.Transport
         private const byte PkRoomName = 255;
 
         // ===========================================================
-        // Zustand
+        // State
         // ===========================================================
 
-        // Sitzungen, indiziert über Transportadresse (Adresse:Port)
+        // Sessions, indexed by transport address (address:port)
         private static readonly Dictionary<string, ClientSession> Sessions =
             new Dictionary<string, ClientSession>();
 
-        // Raum = PhotonRoom: GameProps-Hashtable, Actors-Liste, NextActorNr
+        // Room = PhotonRoom: GameProps hashtable, actor list, NextActorNr
         private static readonly Dictionary<string, VRoom> Rooms =
             new Dictionary<string, VRoom>();
 
         private static readonly object Lock = new object();
         private static int _nextPeerId = 1;
 
-        // Dump: loggt die ersten 40 Ev-200-Bodies pro Prozess
+        // Dump: logs the first 40 ev-200 bodies per process
         private static int _evDumpCount;
 
         /// <summary>Selected binary serializer: Protocol16 or Protocol18.</summary>
         private static IProtocol _serializer = new Protocol16();
 
         // ===========================================================
-        // DiffieHellmanCryptoProvider per Reflection aus der Photon-dll
-        // (entschluesselt Operationen, verschluesselt Antworten)
+        // DiffieHellmanCryptoProvider by reflection from the Photon dll
+        // (decrypts operations, encrypts responses)
         // ===========================================================
         private static readonly System.Reflection.MethodInfo DhDerive;
         private static readonly System.Reflection.MethodInfo DhDecrypt;
@@ -141,7 +141,7 @@ namespace RepoSteamTransport.Transport
             {
                 if (!Sessions.TryGetValue(sourceKey, out session))
                 {
-                    // Transportschicht pro sourceKey bekannt:
+                    // Transport layer known per sourceKey:
                     //   "udp:<port>:<addr>:<port>" / "loopback:<port>" / "sdr:<steamId>"
                     string peerKind = "loopback"; int peerPort = 7777;
                     var ps = sourceKey.Split(':');
@@ -171,14 +171,14 @@ namespace RepoSteamTransport.Transport
                         Plugin.Log.LogInfo($"[vserver:{sourceKey}] new session, assigned peerId {session.PeerId}");
                 }
 
-                // sendToClient-Delegate bei jedem Datagram aktualisieren, damit Antworten
-                // immer ueber den zuletzt benutzten Weg zurueckgehen.
+                // Update the sendToClient delegate on every datagram, so that responses
+                // always go back the way that was used last.
               if (!string.IsNullOrEmpty(advertiseAddress)) session.AdvertiseAddress = advertiseAddress;
                 session.Send = sendToClient;
                 session.LastRecvTick = Environment.TickCount;
             }
 
-            // Alle Kommandos sammeln: ACKs (transport) und Photon-Payloads.
+            // Collect all commands: ACKs (transport) and Photon payloads.
             var acks = new List<byte[]>();
             var payloads = new List<byte[]>();
             // SDR diagnostics: log every inbound multiplexed command (type + seq + length)
@@ -194,7 +194,7 @@ namespace RepoSteamTransport.Transport
             {
             foreach (var cmd in cmds)
             {
-                // Jedes flagged Kommando ACKen - auch Ping/Disconnect.
+                // ACK every flagged command - ping and disconnect too.
                 if (EnetCodec.IsFlaggedReliable(cmd.Flags)) acks.Add(EnetCodec.BuildAck(cmd, sentTime));
 
                 switch (cmd.Type)
@@ -202,8 +202,8 @@ namespace RepoSteamTransport.Transport
                     case EnetCodec.CT_CONNECT:
                         if (session.Challenge != 0 && session.Challenge != challenge)
                         {
-                            // Neue Verbindungs-Incarnation: Sitzungsstand komplett verwerfen
-                            // (Entschluesselungskontext, Sequenzen, Raumzugehoerigkeit).
+                            // New connection incarnation: discard the whole session state
+                            // (decryption context, sequences, room membership).
                             if (Plugin.Verbose)
                                 Plugin.Log.LogInfo($"[vserver:{sourceKey}] CT_CONNECT with new challenge " +
                                     $"0x{challenge:X8} (was 0x{session.Challenge:X8}) - resetting incarnation");
@@ -221,7 +221,7 @@ namespace RepoSteamTransport.Transport
                         break;
 
                     case EnetCodec.CT_ACK:
-                        // ENet-Transport-Ack fuer eine unserer ausstehenden Sequenzen.
+                        // ENet transport ack for one of our outstanding sequences.
                         if (cmd.Raw.Length >= 16)
                         {
                             int ackedSeq = EnetCodec.ReadIntBE(cmd.Raw, 12);
@@ -236,7 +236,7 @@ namespace RepoSteamTransport.Transport
 
                     case EnetCodec.CT_DISCONNECT:
                         if (Plugin.Verbose) Plugin.Log.LogInfo($"[vserver:{sourceKey}] CT_DISCONNECT - closing session");
-                        // ausstehende ACKs sofort senden, dann Session entfernen
+                        // send pending ACKs right away, then remove the session
                         if (acks.Count > 0)
                         {
                             byte[] dgAck = EnetCodec.BuildDatagram(session.PeerId, TimeInt,
@@ -257,10 +257,10 @@ namespace RepoSteamTransport.Transport
                         {
                             lock (Lock)
                             {
-                                // Schon ausgewertete Sequenz dieses Kanals = Duplikat
+                                // A sequence of this channel that was already handled = duplicate
                                 if (!session.MarkDispatched(cmd.Channel, cmd.ReliableSeq))
                                 {
-                                    // Retry: wir haben schon geantwortet - nur ACKen
+                                    // Retry: we have already answered - ACK only
                                     if (Plugin.Verbose)
                                         Plugin.Log.LogWarning($"[vserver:{sourceKey}] retry of reliable seq={cmd.ReliableSeq} on channel {cmd.Channel} - ack only (client did not accept our response!)");
                                     break;
@@ -272,7 +272,7 @@ namespace RepoSteamTransport.Transport
                         break;
 
                     case EnetCodec.CT_PING:
-                        // ENet-Ping direkt mit einem Ping beantworten.
+                        // Answer an ENet ping directly with a ping.
                         byte[] pong = EnetCodec.BuildPing();
                         var pgDg = EnetCodec.BuildDatagram(session.PeerId, TimeInt,
                             session.Challenge, new List<byte[]> { pong });
@@ -281,16 +281,16 @@ namespace RepoSteamTransport.Transport
 
                     case EnetCodec.CT_SENDFRAGMENT:
                     {
-                        // Fragmente nach Start-Sequenz sammeln; die vollstaendige Nachricht wird wie
-                        // ein CT_SENDRELIABLE mit dieser Sequenz ausgewertet.
-                        // Layout: Start-Seq, Anzahl, Nummer, Gesamtlaenge, Offset (je int BE), Daten.
+                        // Collect fragments by start sequence; the complete message is handled like
+                        // a CT_SENDRELIABLE with that sequence.
+                        // Layout: start seq, count, number, total length, offset (an int BE each), data.
                         if (cmd.Payload == null || cmd.Payload.Length < 20) break;
                         int fragStart = EnetCodec.ReadIntBE(cmd.Payload, 0);
                         int fragCount = EnetCodec.ReadIntBE(cmd.Payload, 4);
                         EnetCodec.IncomingCommand whole;
                         lock (Lock)
                         {
-                            // Jedes Fragment traegt seine eigene Sequenz; ein schon erhaltenes nur ACKen
+                            // Each fragment carries its own sequence; one already received is only ACKed
                             if (!session.MarkDispatched(cmd.Channel, cmd.ReliableSeq)) break;
                             if (!session.Fragments.TryGetValue(fragStart, out var frag))
                                 session.Fragments[fragStart] = frag = (new byte[EnetCodec.ReadIntBE(cmd.Payload, 12)], new HashSet<int>());
@@ -313,11 +313,11 @@ namespace RepoSteamTransport.Transport
                 Plugin.Log.LogError($"[vserver:{sourceKey}] command processing failed: {ex}");
             }
 
-            // ACKs in einem Datagramm, Protokoll-Payloads gesammelt in einem weiteren.
+            // ACKs in one datagram, protocol payloads collected in another.
             if (acks.Count > 0)
             {
                 byte[] dg = EnetCodec.BuildDatagram(session.PeerId, TimeInt, session.Challenge, acks);
-                // einmaliger Dump der eigenen ACKs
+                // one-time dump of our own ACKs
                 if (!session.OurAckDumped)
                 {
                     session.OurAckDumped = true;
@@ -336,8 +336,8 @@ namespace RepoSteamTransport.Transport
                 byte[] dg = EnetCodec.BuildDatagram(session.PeerId, TimeInt, session.Challenge, payloads);
                 session.Send(dg);
             }
-            // Nach dem Join die zwischengespeicherten Raum-Events nachliefern, damit ein
-            // spaet joinender Client den aktuellen Spielstand erhaelt.
+            // After the join, deliver the cached room events, so that a
+            // client joining late gets the current game state.
             List<byte[]> replay;
             lock (Lock) { replay = session.PendingReplay; session.PendingReplay = null; }
             if (replay != null && replay.Count > 0)
@@ -358,7 +358,7 @@ namespace RepoSteamTransport.Transport
         }
 
         // ===========================================================
-        // Timeout-Pumpe: Sessions ohne Empfang > 180s entfernen
+        // Timeout pump: remove sessions with nothing received for > 180s
         // ===========================================================
         private static int _unackedRetransmitTick = -100000;
         private static int _serverPingTick = -100000;
@@ -388,7 +388,7 @@ namespace RepoSteamTransport.Transport
             PumpUnackedRetransmit();
         }
 
-        /// <summary>Retransmit-Pumpe: unbestaetigte reliable Commands alle 250ms erneut senden, nach 10s verwerfen.</summary>
+        /// <summary>Retransmit pump: resend unacknowledged reliable commands every 250ms, drop them after 10s.</summary>
         private static void PumpUnackedRetransmit()
         {
             int nowTick = Environment.TickCount;
@@ -438,7 +438,7 @@ namespace RepoSteamTransport.Transport
             }
         }
 
-        /// <summary>Serverseitiges Ping-Keep-Alive alle 2s an jede Session. Session-Liste unter Lock snapshotten.</summary>
+        /// <summary>Server-side ping keep-alive to every session every 2s. The session list is snapshotted under the lock.</summary>
         private static void PumpServerPings()
         {
             int now = Environment.TickCount;
@@ -486,11 +486,11 @@ namespace RepoSteamTransport.Transport
         }
 
         // ===========================================================
-        // Photon-Payload eines Commands auswerten
+        // Evaluate a command's Photon payload
         //
         // Layout: F3 <flags> <body>
-        //   flags & 0x80 = verschluesselt, flags & 0x7F = Nachrichtentyp
-        //   (0 = Init, 2 = Operation, 6 = interne Operation)
+        //   flags & 0x80 = encrypted, flags & 0x7F = message type
+        //   (0 = Init, 2 = Operation, 6 = internal operation)
         // ===========================================================
         private static void HandlePayload(ClientSession session, EnetCodec.IncomingCommand cmd,
                                          List<byte[]> payloads)
@@ -527,7 +527,7 @@ namespace RepoSteamTransport.Transport
             switch (msgType)
             {
                 case MsgInit:
-                    // Client-Init-Handshake: mit F3 01 (InitResponse) antworten.
+                    // Client init handshake: answer with F3 01 (InitResponse).
                     if (Plugin.Verbose) Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] Init request ({body.Length}B) -> InitResponse");
                     QueueTrackedPayload(session, payloads, new byte[] { MsgMagic, MsgInitResponse });
                     break;
@@ -563,10 +563,10 @@ namespace RepoSteamTransport.Transport
 
         // ----------------------------------------------------------
         // Internal operation (0xF3 0x06):
-        //   OperationCode 0 = InitEncryption. Parameter 1 enthaelt den
-        //   DH-Public-Key des Clients. Wir erzeugen einen eigenen Provider,
-        //   leiten den Shared Secret ab, antworten mit dem eigenen Public-Key
-        //   und schalten die Verschluesselung fuer diese Session scharf.
+        //   OperationCode 0 = InitEncryption. Parameter 1 holds the
+        //   client's DH public key. We create a provider of our own,
+        //   derive the shared secret, answer with our own public key
+        //   and arm encryption for this session.
         //   OperationCode 1 = Ping
         // ----------------------------------------------------------
         private static void HandleInternalOperation(ClientSession session, byte[] body,
@@ -592,8 +592,8 @@ namespace RepoSteamTransport.Transport
                     if (Plugin.Verbose)
                         Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] key exchange done (clientKey {clientKey.Length}B, serverKey {serverKey.Length}B) - payload encryption armed");
 
-                    // Antwort: [0xF3][0x07][sub=0], short 0, Dict-Marker 42,
-                    //          Anzahl 1, Key 1 = byte[] serverKey
+                    // Response: [0xF3][0x07][sub=0], short 0, dict marker 42,
+                    //          count 1, key 1 = byte[] serverKey
                     var sb = new StreamBuffer(256);
                     sb.WriteByte(MsgMagic); sb.WriteByte(MsgInternalOperationResponse); sb.WriteByte(0);
                     _serializer.SerializeShort(sb, 0, false);
@@ -606,8 +606,8 @@ namespace RepoSteamTransport.Transport
             }
             else if (subtype == 1) // Ping
             {
-                // Antwort: [0xF3][0x07][sub=1], short 0, Dict-Marker 42,
-                //          Anzahl 2, Key 1 = int tick, Key 2 = int server tick
+                // Response: [0xF3][0x07][sub=1], short 0, dict marker 42,
+                //          count 2, key 1 = int tick, key 2 = int server tick
                 var sb = new StreamBuffer(96);
                 sb.WriteByte(MsgMagic); sb.WriteByte(MsgInternalOperationResponse); sb.WriteByte(1);
                 _serializer.SerializeShort(sb, 0, false);
@@ -619,10 +619,10 @@ namespace RepoSteamTransport.Transport
         }
 
         // ----------------------------------------------------------
-        // Master-Phase-Join: Client wird per Join-Antwort auf den Spielport umgeleitet:
+        // Master-phase join: the join response redirects the client to the game port:
         //   Spielraum: sdr://<host>:7778
         //   Voice:     sdr://<host>:7779
-        // Existiert bereits ein Raum derselben Art, gibt er den Namen vor.
+        // If a room of the same kind exists already, it gives the name.
         // ----------------------------------------------------------
         private static void MasterPhaseJoin(ClientSession session, OperationRequest req,
                                             List<byte[]> payloads, bool encrypted)
@@ -659,7 +659,7 @@ namespace RepoSteamTransport.Transport
             switch (req.OperationCode)
             {
                 case OpJoinLobby:
-                    // Lobby-Join einfach bestaetigen
+                    // Simply confirm the lobby join
                     QueueOperationResponse(session, req.OperationCode, new ParameterDictionary(), payloads, encrypted);
                     break;
 
@@ -668,7 +668,7 @@ namespace RepoSteamTransport.Transport
                 case OpCreateGame:
                     if (session.Port == 7777)
                     {
-                        // Master-Phase-Join: REPO erwartet Redirect
+                        // Master-phase join: REPO expects a redirect
                         MasterPhaseJoin(session, req, payloads, encrypted);
                     }
                     else
@@ -694,7 +694,7 @@ namespace RepoSteamTransport.Transport
                     break;
 
                 default:
-                    // Generisch OK - der Client darf nie auf eine Antwort warten
+                    // Generic OK - the client must never wait for a response
                     QueueOperationResponse(session, req.OperationCode, new ParameterDictionary(), payloads, encrypted);
                     if (Plugin.Verbose)
                         Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] -> OperationResponse opCode={req.OperationCode} returnCode=0 (generic OK)");
@@ -709,7 +709,7 @@ namespace RepoSteamTransport.Transport
                               ? gn as string : null;
             if (string.IsNullOrEmpty(gameName))
             {
-                // Ohne Spielnamen in den Standardraum
+                // Without a game name, into the default room
                 if (Plugin.Verbose) Plugin.Log.LogWarning($"[vserver:{session.SourceKey}] join without GameId");
                 gameName = "default";
             }
@@ -722,7 +722,7 @@ namespace RepoSteamTransport.Transport
             {
                 if (!Rooms.TryGetValue(gameName, out room))
                 {
-                // Pro Art (Spiel/Voice) gibt es nur einen Raum; andere Namen werden umgeleitet.
+                // There is only one room per kind (game/voice); other names are redirected.
                 bool isVoice = gameName.EndsWith("_voice_", StringComparison.Ordinal);
                 VRoom existing = null;
                 foreach (var r in Rooms.Values)
@@ -747,15 +747,15 @@ namespace RepoSteamTransport.Transport
                 }
                 }
 
-                // Leerer Raum: Actor-Nummerierung und Event-Cache neu beginnen
+                // Empty room: restart the actor numbering and the event cache
                 if (room.Actors.Count == 0)
                 {
                     room.NextActorNr = 1;
                     room.Cache.Clear();
                 }
 
-                // Ghost cleanup: Actors derselben Client-Identitaet (beide loopback oder
-                // gleiche UDP-Adresse), die seit mehr als 30s still sind, werden entfernt.
+                // Ghost cleanup: actors of the same client identity (both loopback or
+                // the same UDP address) that have been silent for more than 30s are removed.
                 if (session.Actor == null)
                 {
                     // UDP sourceKeys are always "udp:<port>:<address>:<port>".
@@ -775,8 +775,8 @@ namespace RepoSteamTransport.Transport
                     }
                     int nowTick = Environment.TickCount;
                     peers.RemoveAll(g => nowTick - g.LastRecvTick <= 30000);
-                    // Actor-Nummer + Props einer zu entfernenden Session desselben Clients uebernehmen
-                    // (vor dem Entfernen, das Actor auf null setzt).
+                    // Take over the actor number + props of a session of the same client that is being removed
+                    // (before the removal, which sets Actor to null).
                     int existingActorNr = 0; Hashtable inheritedProps = null;
                     foreach (var p in peers)
                     {
@@ -809,7 +809,7 @@ namespace RepoSteamTransport.Transport
                 actorNumbers = room.Actors.ConvertAll(a => a.ActorNr).ToArray();
             }
 
-            // OperationResponse fuer den Joiner
+            // OperationResponse for the joiner
             var joinResp = new ParameterDictionary();
             joinResp.Add(PkActorNr, actor.ActorNr);
             joinResp.Add(PkActors, actorNumbers);
@@ -822,7 +822,7 @@ namespace RepoSteamTransport.Transport
             if (Plugin.Verbose)
                 Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] -> JoinResponse opCode={req.OperationCode} actorNr={actor.ActorNr} actors=[{string.Join(",", Array.ConvertAll(actorNumbers, n => n.ToString()))}] room '{gameName}'");
 
-            // Join-Event an den Joiner und an alle anderen
+            // Join event to the joiner and to all others
             var join = new ParameterDictionary();
             join.Add(PkActorNr, actor.ActorNr);
             join.Add(PkActors, actorNumbers);
@@ -859,8 +859,8 @@ namespace RepoSteamTransport.Transport
                 return;
             }
 
-            // 1) Serverzustand aktualisieren, damit spaet joinende Clients die
-            //    aktuellen Properties erhalten
+            // 1) Update the server state, so that clients joining later get the
+            //    current properties
             lock (Lock)
             {
                 if (target == 0)
@@ -874,7 +874,7 @@ namespace RepoSteamTransport.Transport
                     if (act != null)
                         foreach (System.Collections.DictionaryEntry de in props)
                             act.Props[de.Key] = de.Value;
-                    // unbekannter Zielactor: ignorieren
+                    // unknown target actor: ignore
                 }
             }
 
@@ -903,7 +903,7 @@ namespace RepoSteamTransport.Transport
             }
             else
             {
-                // Raum-Properties: Request-Body als Event 253 weiterleiten
+                // Room properties: forward the request body as event 253
                 var evBody = new byte[rawBody.Length];
                 Buffer.BlockCopy(rawBody, 0, evBody, 0, rawBody.Length);
                 evBody[0] = EvPropertiesChanged;
@@ -916,7 +916,7 @@ namespace RepoSteamTransport.Transport
         private static void HandleRaiseEvent(ClientSession session, OperationRequest req,
                                              byte[] rawBody, List<byte[]> payloads, bool encrypted)
         {
-            // Parameter koennen als boxed byte oder int ankommen - daher Convert.
+            // Parameters may arrive as a boxed byte or int - hence Convert.
             req.Parameters.TryGetValue(PkEvCode, out var evObj);
             byte evCode = evObj is byte eb ? eb : Convert.ToByte(evObj ?? (byte)0);
             int cache = req.Parameters.TryGetValue(PkCache, out var cv) ? Convert.ToInt32(cv) : 0;
@@ -932,9 +932,9 @@ namespace RepoSteamTransport.Transport
 
             int senderActorNr = session.Actor?.ActorNr ?? 0;
 
-            // OpResponse *vor* den Events
+            // OpResponse *before* the events
             QueueOperationResponse(session, req.OperationCode, new ParameterDictionary(), payloads, encrypted);
-            // Dump der Event-Bodies (202 immer, 200 die ersten 40)
+            // Dump of the event bodies (202 always, 200 the first 40)
             if ((evCode == 202 || (evCode == 200 && _evDumpCount < 40)))
             {
                 if (evCode == 200) _evDumpCount++;
@@ -943,8 +943,8 @@ namespace RepoSteamTransport.Transport
                     body.Append(rawBody[i].ToString("X2") + " ");
                 if (Plugin.Verbose) Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] ev {evCode} from {senderActorNr} body: {body}");
             }
-            // Voice-Events (202/203) im Voice-Raum: nur der Daten-Parameter wird als
-            // Parameter 245 neu serialisiert, dazu der Absender als Parameter 254.
+            // Voice events (202/203) in the voice room: only the data parameter is
+            // re-serialized as parameter 245, plus the sender as parameter 254.
             if (evCode == 202 || evCode == 203)
             {
                 if (room.Name.EndsWith("_voice_", StringComparison.Ordinal))
@@ -1013,7 +1013,7 @@ namespace RepoSteamTransport.Transport
 
             if (targets != null)
             {
-                // Gezieltes Event nur an die Zielactors
+                // Targeted event only to the target actors
                 lock (Lock)
                 {
                     foreach (var tgt in room.Actors.FindAll(x => Array.IndexOf(targets, x.ActorNr) >= 0))
@@ -1060,7 +1060,7 @@ namespace RepoSteamTransport.Transport
 
 
         // ----------------------------------------------------------
-        // Serialisierung/Versand
+        // Serialization/sending
         // ----------------------------------------------------------
         private static byte[] BuildEventBody(byte evCode, ParameterDictionary evParams)
         {
@@ -1194,7 +1194,7 @@ namespace RepoSteamTransport.Transport
             byte[] wrapped;
             if (encrypted && session.Crypto != null)
             {
-                // F3/0x83 = verschluesselte OperationResponse
+                // F3/0x83 = encrypted OperationResponse
                 var enc = (byte[])DhEncrypt.Invoke(session.Crypto,
                     new object[] { respBody, 0, respBody.Length });
                 wrapped = new byte[2 + enc.Length];
@@ -1214,7 +1214,7 @@ namespace RepoSteamTransport.Transport
         }
 
         // ----------------------------------------------------------
-        // Session-Hilfsfunktionen
+        // Session helpers
         // ----------------------------------------------------------
         private static void RemoveActorFromRoom(ClientSession session)
         {
@@ -1274,27 +1274,27 @@ namespace RepoSteamTransport.Transport
             public VActor Actor;
             public string Address, AdvertiseAddress;
             public int Port;
-            // ENet zaehlt Sequenzen pro Kanal: LastDispatchedSeq = bis hierhin alles ausgewertet,
-            // DispatchedAbove = einzeln ausgewertete darueber (Verlust/Reihenfolge). Eine schon
-            // ausgewertete Sequenz = retry, wird per ACK bestaetigt, aber NICHT erneut ausgewertet.
+            // ENet counts sequences per channel: LastDispatchedSeq = everything handled up to here,
+            // DispatchedAbove = those handled one by one above it (loss/order). A sequence already
+            // handled = retry, confirmed by ACK but NOT handled again.
             public readonly Dictionary<byte, int> LastDispatchedSeq = new Dictionary<byte, int>();
             public readonly HashSet<(byte, int)> DispatchedAbove = new HashSet<(byte, int)>();
             public int LastRecvTick;                  // session timeout
             public int VoiceFramesSent, VoiceFramesSentPrev; public bool AckDumped, OurAckDumped;
-            // zwischengespeicherte Raum-Events fuer einen Neuankoemmling
+            // cached room events for a newcomer
             public List<byte[]> PendingReplay;
             public Action<byte[]> Send;
 
-            // Sequenznummer fuer unsere reliable Commands
+            // sequence number for our reliable commands
             public int NextServerReliableSeq = 1;
-            // unbestaetigte reliable Commands fuer die Retransmit-Pumpe
+            // unacknowledged reliable commands for the retransmit pump
             public readonly Dictionary<int, byte[]> UnackedCmds = new Dictionary<int, byte[]>();
             public readonly Dictionary<int, int> UnackedFirstTick = new Dictionary<int, int>();
             public readonly Dictionary<int, int> UnackedLastSentTick = new Dictionary<int, int>();
-            // unvollstaendige fragmentierte Nachrichten nach Start-Sequenz
+            // incomplete fragmented messages by start sequence
             public readonly Dictionary<int, (byte[] Data, HashSet<int> Numbers)> Fragments = new Dictionary<int, (byte[] Data, HashSet<int> Numbers)>();
 
-            /// <summary>Markiert seq auf dem Kanal als ausgewertet; false, wenn sie es schon war.</summary>
+            /// <summary>Marks seq on the channel as handled; false if it already was.</summary>
             public bool MarkDispatched(byte channel, int seq)
             {
                 LastDispatchedSeq.TryGetValue(channel, out int last);
@@ -1312,7 +1312,7 @@ namespace RepoSteamTransport.Transport
                 UnackedLastSentTick[seq] = now;
             }
 
-            /// <summary>Setzt den Sitzungsstand fuer eine neue Verbindung zurueck.</summary>
+            /// <summary>Resets the session state for a new connection.</summary>
             public void ResetForNewIncarnation()
             {
                 LastDispatchedSeq.Clear(); DispatchedAbove.Clear();
