@@ -975,15 +975,7 @@ namespace RepoSteamTransport.Transport
                         int vf = session.VoiceFramesSent;
                         if (vf == 1 || vf % 500 == 0) { if (Plugin.Verbose) Plugin.Log.LogInfo($"[vserver:{session.SourceKey}] -> Ev 203 (voice) from {senderActorNr}: {vf} frames so far"); }
                     }
-                    if (targets != null)
-                    {
-                        lock (Lock)
-                        {
-                            foreach (var tgt in room.Actors.FindAll(x => Array.IndexOf(targets, x.ActorNr) >= 0))
-                                if (tgt.Session != null && tgt.Session != session) SendEventRaw(tgt.Session, withSender);
-                        }
-                    }
-                    else BroadcastEventRaw(session, withSender);
+                    SendEventRawToTargets(room, session, withSender, targets);
                     return;
                 }
                 RelayEventRaw(room, session, evCode, senderActorNr, cache, rawBody, targets, receiver);
@@ -1011,16 +1003,7 @@ namespace RepoSteamTransport.Transport
             if (cache == CacheAddedToRoomCache || cache == CacheAddedToRoomCacheGlobal)
                 lock (Lock) { room.Cache.Add(new CachedEvent { EvCode = evCode, Sender = sender, RawBody = withSender }); }
 
-            if (targets != null)
-            {
-                // Targeted event only to the target actors
-                lock (Lock)
-                {
-                    foreach (var tgt in room.Actors.FindAll(x => Array.IndexOf(targets, x.ActorNr) >= 0))
-                        if (tgt.Session != null && tgt.Session != session) SendEventRaw(tgt.Session, withSender);
-                }
-            }
-            else BroadcastEventRaw(session, withSender);
+            SendEventRawToTargets(room, session, withSender, targets);
 
             if (evCode == 203)
             {
@@ -1119,6 +1102,18 @@ namespace RepoSteamTransport.Transport
                 byte[] dg = EnetCodec.BuildDatagram(session.PeerId, TimeInt, session.Challenge,
                     new List<byte[]> { cmd });
                 session.Send(dg);
+            }
+        }
+
+        /// <summary>Sends an event body to the listed target actors, never back to the sender,
+        /// or to the room when there is no list.</summary>
+        private static void SendEventRawToTargets(VRoom room, ClientSession session, byte[] evBody, int[] targets)
+        {
+            if (targets == null) { BroadcastEventRaw(session, evBody); return; }
+            lock (Lock)
+            {
+                foreach (var tgt in room.Actors.FindAll(x => Array.IndexOf(targets, x.ActorNr) >= 0))
+                    if (tgt.Session != null && tgt.Session != session) SendEventRaw(tgt.Session, evBody);
             }
         }
 
